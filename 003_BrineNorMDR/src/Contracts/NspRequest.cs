@@ -1,0 +1,7 @@
+namespace BrineNor.MDR.Contracts
+{
+    public class NspRequest
+    {
+        public string NspId { get; set; }
+    }
+}

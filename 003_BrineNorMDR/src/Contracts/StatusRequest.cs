@@ -1,0 +1,7 @@
+namespace BrineNor.MDR.Contracts
+{
+    public class StatusRequest
+    {
+        public string RequestId { get; set; }
+    }
+}

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+
+namespace BrineNor.JPK.Services
+{
+  internal class WebClient
+  {
+    public static string SendFile(string imie, string nazwisko, string data_urodzenia, string pesel, string email, string kwota, string fileName)
+    {
+      string separati = "---------------------------" + Guid.NewGuid().ToString().Substring(0, 8);
+      HttpWebRequest requ = WebRequest.Create("https://mikro-jpk.mf.gov.pl/") as HttpWebRequest;
+      requ.Method = "POST";
+      requ.Accept = "text/html, application/xhtml+xml, image/jxr, */*";
+      requ.Headers.Add("Accept-Language", "pl,en-US;q=0.7,en;q=0.3");
+      requ.ContentType = "multipart/form-data; boundary=" + separati;
+      requ.ServicePoint.Expect100Continue = false;
+
+      string body = genContent(separati, imie, nazwisko, data_urodzenia, pesel, email, kwota, fileName);
+      StreamWriter strm = new StreamWriter(requ.GetRequestStream(), new UTF8Encoding(false));
+      strm.Write(body);
+      strm.Close();
+
+      StreamReader sr = new StreamReader((requ.GetResponse() as HttpWebResponse).GetResponseStream());
+      string resp = sr.ReadToEnd();
+      sr.Close();
+
+      return resp;
+    }
+
+    public static string GetUpo(string refid)
+    {
+      HttpWebRequest requ = WebRequest.Create("https://mikro-jpk.mf.gov.pl/" + "?action=GetUpo&refno=" + refid) as HttpWebRequest;
+      requ.Method = "GET";
+      requ.Accept = "text/html, application/xhtml+xml, image/jxr, */*";
+
+      StreamReader sr = new StreamReader((requ.GetResponse() as HttpWebResponse).GetResponseStream());
+      string resp = sr.ReadToEnd();
+      sr.Close();
+
+      return resp;
+    }
+
+    private static string genContent(string sep, string imie, string nazwisko, string data_urodzenia, string pesel, string email, string kwota, string fileName)
+    {
+      sep = "--" + sep;
+      StringBuilder sb = new StringBuilder();
+
+      sb.AppendLine(sep);
+      sb.AppendLine("Content-Disposition: form-data; name=\"action\"");
+      sb.AppendLine();
+      sb.AppendLine("SendFile");
+
+      sb.AppendLine(sep);
+      sb.AppendLine("Content-Disposition: form-data; name=\"imie\"");
+      sb.AppendLine();
+      sb.AppendLine(imie);
+
+      sb.AppendLine(sep);
+      sb.AppendLine("Content-Disposition: form-data; name=\"nazwisko\"");
+      sb.AppendLine();
+      sb.AppendLine(nazwisko);
+
+      sb.AppendLine(sep);
+      sb.AppendLine("Content-Disposition: form-data; name=\"data_urodzenia\"");
+      sb.AppendLine();
+      sb.AppendLine(data_urodzenia.ToString());
+
+      sb.AppendLine(sep);
+      sb.AppendLine("Content-Disposition: form-data; name=\"pesel\"");
+      sb.AppendLine();
+      sb.AppendLine(pesel.ToString());
+
+      sb.AppendLine(sep);
+      sb.AppendLine("Content-Disposition: form-data; name=\"email\"");
+      sb.AppendLine();
+      sb.AppendLine(email);
+
+      sb.AppendLine(sep);
+      sb.AppendLine("Content-Disposition: form-data; name=\"kwota\"");
+      sb.AppendLine();
+      sb.AppendLine(kwota);
+
+      sb.AppendLine(sep);
+      sb.AppendLine("Content-Disposition: form-data; name=\"file\"; filename=\"" + Path.GetFileName(fileName) + "\"");
+      sb.AppendLine("Content-Type: text/xml");
+      sb.AppendLine();
+
+      string fileContents = File.ReadAllText(fileName);
+      sb.Append(fileContents);
+      sb.AppendLine();
+
+      sb.AppendLine(sep + "--");
+
+      return sb.ToString();
+    }
+  }
+}
