@@ -311,7 +311,7 @@ namespace BrineNor.JPK.Contracts
             var result = "";
             using (MemoryStream ms = new MemoryStream())
             {
-                BrineNor.Utils.XWriter xw = new Utils.XWriter() { OmitPI = true, Encoding = "utf-8" };
+                BrineNor.Utils.XWriter xw = new BrineNor.Utils.XWriter() { OmitPI = true, Encoding = "utf-8" };
                 xw.CreateDocument(ms, "JPKMicro", "http://jpk.mf.gov.pl/wzor/2018/01/23/jpkmicro");
                 xw.AddXmlnsAttribute("sig", "http://e-deklaracje.mf.gov.pl/Repozytorium/Definicje/Podpis/");
 

@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# One command: installs what is missing, builds, and runs the tests under Mono.
+set -e
+cd "$(dirname "$0")"
+bash setup.sh
+export LANG=pl_PL.ISO-8859-2 LC_ALL=pl_PL.ISO-8859-2 MONO_IOMAP=all
+# A throwaway HOME, so that Mono's certificate store of the run is its own.
+export HOME=$(mktemp -d)
+XUNIT=$(find ~root/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 /opt/nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe 2>/dev/null | head -1)
+xvfb-run -a mono "$XUNIT" tests/BrineNor.Tests/bin/Debug/net48/BrineNor.Tests.dll -parallel none "$@"
