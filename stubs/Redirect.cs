@@ -13,6 +13,7 @@ namespace BrineNor.Stubs
         public static readonly string[] Hosts =
         {
             "wl-api.mf.gov.pl", "wl-test.mf.gov.pl", "ec.europa.eu",
+            "mdr.mf.gov.pl", "mdr-testte.mf.gov.pl",
         };
 
         private readonly string address;

@@ -68,6 +68,7 @@ namespace BrineNor.MDR
                 reqUpload.Email = Email;
                 reqUpload.NazwaPliku = NazwaPliku;
                 reqUpload.LoadDocument(mdrDocument);
+                mdrSignatures?.ForEach(reqUpload.LoadSignature);
                 UploadResponse respUpload = cli.SendUploadRequest(reqUpload);
                 if (respUpload.KodBledu != 0)
                 {

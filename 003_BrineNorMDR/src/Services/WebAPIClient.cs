@@ -58,7 +58,7 @@ namespace BrineNor.MDR.Services
             foreach (string sig in req.MDRSig)
             {
                 sb.AppendLine("--" + boundary);
-                sb.AppendLine(@"Content-Disposition: form-data; name=""signature""; filename=""mdrsig" + i.ToString("D2") + @".xml""; type=""text/xml""");
+                sb.AppendLine(@"Content-Disposition: form-data; name=""signature""; filename=""mdrsig" + (i++).ToString("D2") + @".xml""; type=""text/xml""");
                 sb.AppendLine();
                 sb.AppendLine(sig);
             }
