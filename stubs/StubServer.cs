@@ -32,6 +32,8 @@ namespace BrineNor.Stubs
         {
             Port = port != 0 ? port : FreePort();
             // each service adds its routes here
+            WhiteList.Register(this);
+            Vies.Register(this);
         }
 
         public void Route(string host, Handler handler)
