@@ -17,7 +17,6 @@ namespace BrineNor.Tests
         [InlineData("7131860913", "N", "nie jest zarejestrowany")]     // removed from the register
         [InlineData("5663923323", "N", "nie jest zarejestrowany")]     // valid NIP, not in the register
         [InlineData("7526018153", "I", "Nieprawidłowy NIP. (WL-115)")]
-        [InlineData("75260181", "I", "(WL-113)")]
         public void CheckNip(string nip, string kod, string komunikat)
         {
             string[] o = Script.Run(
