@@ -13,6 +13,7 @@ namespace BrineNor.Stubs
         public static readonly string[] Hosts =
         {
             "wl-api.mf.gov.pl", "wl-test.mf.gov.pl", "ec.europa.eu",
+            "e-dokumenty.mf.gov.pl", "test-e-dokumenty.mf.gov.pl", "mikro-jpk.mf.gov.pl",
         };
 
         private readonly string address;

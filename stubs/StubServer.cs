@@ -32,6 +32,7 @@ namespace BrineNor.Stubs
         {
             Port = port != 0 ? port : FreePort();
             // each service adds its routes here
+            Jpk.Register(this);
         }
 
         public void Route(string host, Handler handler)

@@ -165,7 +165,7 @@ namespace BrineNor.JPK.Contracts
         if (!string.IsNullOrEmpty(AuthData))
           xml.AddTextElement("AuthData", AuthData);
         xml.CloseDocument();
-        res = Encoding.UTF8.GetString(ms.ToArray());
+        res = Encoding.GetEncoding(xml.Encoding).GetString(ms.ToArray());
       }
 
       return res;
