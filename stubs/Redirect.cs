@@ -14,6 +14,7 @@ namespace BrineNor.Stubs
         {
             "wl-api.mf.gov.pl", "wl-test.mf.gov.pl", "ec.europa.eu",
             "mdr.mf.gov.pl", "mdr-testte.mf.gov.pl",
+            "e-dokumenty.mf.gov.pl", "test-e-dokumenty.mf.gov.pl", "mikro-jpk.mf.gov.pl",
         };
 
         private readonly string address;

@@ -35,6 +35,7 @@ namespace BrineNor.Stubs
             WhiteList.Register(this);
             Vies.Register(this);
             Mdr.Register(this);
+            Jpk.Register(this);
         }
 
         public void Route(string host, Handler handler)
