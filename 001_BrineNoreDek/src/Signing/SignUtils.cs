@@ -380,6 +380,7 @@ namespace BrineNor.eDek.Signing
             // The key container name found through the certificate's private key is reused, so the
             // new provider opens that same stored key. The PIN is then passed to that container.
             string cn = MSrsaCSP.CspKeyContainerInfo.KeyContainerName;
+            if (string.IsNullOrEmpty(cn)) return MSrsaCSP; // no container to re-open (Mono's store): the key is used as it is
             int ppt = MSrsaCSP.CspKeyContainerInfo.ProviderType;
             //create a new security key by permitting cryptographic access
             CryptoKeySecurity sec = new CryptoKeySecurity();

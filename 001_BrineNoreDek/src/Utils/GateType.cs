@@ -1,0 +1,8 @@
+namespace BrineNor.eDek.Utils
+{
+    enum GateType
+    {
+        Test,
+        Production
+    }
+}
