@@ -6,5 +6,9 @@ bash setup.sh
 export LANG=pl_PL.ISO-8859-2 LC_ALL=pl_PL.ISO-8859-2 MONO_IOMAP=all
 # A throwaway HOME, so that Mono's certificate store of the run is its own.
 export HOME=$(mktemp -d)
+# The eDek test certificates (tests/data) in that store: Jan Testowy with its key (PFX password brinenor),
+# two without keys for the certificate choice (no non-repudiation; expired).
+certmgr -add -c -p brinenor My tests/data/edek-test.pfx >/dev/null && certmgr -importKey -c -p brinenor My tests/data/edek-test.pfx >/dev/null
+for f in tests/data/edek-*.cer; do certmgr -add -c My "$f" >/dev/null; done
 XUNIT=$(find ~root/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 /opt/nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe 2>/dev/null | head -1)
 xvfb-run -a mono "$XUNIT" tests/BrineNor.Tests/bin/Debug/net48/BrineNor.Tests.dll -parallel none "$@"
