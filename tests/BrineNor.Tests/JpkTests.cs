@@ -89,6 +89,23 @@ namespace BrineNor.Tests
         }
 
         [Fact]
+        public void SendJpk_SignedByEDek()
+        {
+            string outp = Script.Run(
+                "d = CREATEOBJECT(\"BrineNor.JPK.Doc.1\")",
+                "d.Connect(\"TEST\")",
+                "d.LoadFile(\"" + JpkFile + "\", \"\")",
+                SetCert,
+                "e = CREATEOBJECT(\"BrineNor.eDek.Doc.2\")",
+                "e.LoadDoc(d.GetInit())",
+                "e.SetCertificate(\"2B1D2C3B475B4A0EAAEE748FC3C5B0C5ADC6B1CD\", \"\")",
+                "e.SignXmlEnveloped()",
+                "? d.SendJpk(e.GetSignedDoc()), d.Code",
+                "d.Close()");
+            Assert.Equal(".T.\n0\n", outp);
+        }
+
+        [Fact]
         public void SendJpk_UnsignedWithoutAuthData_RefusedWithServiceMessage()
         {
             string dir = Stub.TempDir(), initFile = Path.Combine(dir, "init.xml");
