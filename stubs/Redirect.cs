@@ -14,6 +14,7 @@ namespace BrineNor.Stubs
         {
             "wl-api.mf.gov.pl", "wl-test.mf.gov.pl", "ec.europa.eu",
             "mdr.mf.gov.pl", "mdr-testte.mf.gov.pl",
+            "bramka.e-deklaracje.mf.gov.pl", "test-bramka.edeklaracje.gov.pl",
         };
 
         private readonly string address;

@@ -33,6 +33,7 @@ namespace BrineNor.Stubs
             Port = port != 0 ? port : FreePort();
             // each service adds its routes here
             Mdr.Register(this);
+            Gateway.Register(this);
         }
 
         public void Route(string host, Handler handler)
