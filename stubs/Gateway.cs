@@ -121,7 +121,7 @@ namespace BrineNor.Stubs
                 status = 408;
                 opis = "Dokument zawiera błędy uniemożliwiające jego przetworzenie";
             }
-            if (xml != null && status == 301 && !(op.Kind == Kind.Unsigned ? authorised(xml, (string)body.Element(ns + "signatureType"))
+            if (status == 301 && !(op.Kind == Kind.Unsigned ? authorised(xml, (string)body.Element(ns + "signatureType"))
                 : xml.DescendantsAndSelf(XName.Get("Signature", Dsig)).Any()))
             {
                 status = 409;
@@ -188,18 +188,15 @@ namespace BrineNor.Stubs
             return null;
         }
 
-        private static void reply(HttpListenerContext ctx, XElement body)
+        private static void reply(HttpListenerContext ctx, XElement body, int status = 200)
         {
             var env = new XElement(XName.Get("Envelope", Soap), new XAttribute(XNamespace.Xmlns + "soapenv", Soap), new XElement(XName.Get("Body", Soap), body));
-            StubServer.Reply(ctx, 200, "text/xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + env.ToString(SaveOptions.DisableFormatting));
+            StubServer.Reply(ctx, status, "text/xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + env.ToString(SaveOptions.DisableFormatting));
         }
 
         private static void fault(HttpListenerContext ctx, string text)
         {
-            var env = new XElement(XName.Get("Envelope", Soap), new XAttribute(XNamespace.Xmlns + "soapenv", Soap),
-                new XElement(XName.Get("Body", Soap), new XElement(XName.Get("Fault", Soap),
-                    new XElement("faultcode", "soapenv:Client"), new XElement("faultstring", text), new XElement("detail"))));
-            StubServer.Reply(ctx, 500, "text/xml", env.ToString(SaveOptions.DisableFormatting));
+            reply(ctx, new XElement(XName.Get("Fault", Soap), new XElement("faultcode", "soapenv:Client"), new XElement("faultstring", text), new XElement("detail")), 500);
         }
 
         /// <summary>A small WSDL naming this service's operations, their SOAP actions and its address.</summary>
