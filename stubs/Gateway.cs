@@ -158,13 +158,14 @@ namespace BrineNor.Stubs
             {
                 var form = doc.Form ?? new XElement("KodFormularza");
                 string kod = (string)form.Attribute("kodSystemowy"), wersja = (string)form.Attribute("wersjaSchemy");
-                upo = new XElement("UPO", new XElement("Potwierdzenie",
-                    new XElement("NazwaPodmiotuPrzyjmujacego", "Ministerstwo Finansów"),
-                    new XElement("NumerReferencyjny", doc.Id),
-                    new XElement("SkrotDokumentu", new XAttribute("algorytm", "SHA-1"), doc.Sha1),
-                    new XElement("NazwaStrukturyLogicznej", kod == null ? "" : kod.Replace("-", "").Replace(" ", "") + "_v" + wersja + ".xsd"),
-                    new XElement("KodFormularza", form.Attributes(), form.Value),
-                    new XElement("DataWplyniecia", doc.Received.ToString("yyyy-MM-ddTHH:mm:sszzz"))));
+                XNamespace p = "http://e-deklaracje.mf.gov.pl/Repozytorium/Definicje/Potwierdzenie/";
+                upo = new XElement(p + "Potwierdzenie",
+                    new XElement(p + "NazwaPodmiotuPrzyjmujacego", "Ministerstwo Finansów"),
+                    new XElement(p + "NumerReferencyjny", doc.Id),
+                    new XElement(p + "SkrotDokumentu", new XAttribute("algorytm", "SHA-1"), doc.Sha1),
+                    new XElement(p + "NazwaStrukturyLogicznej", kod == null ? "" : kod.Replace("-", "").Replace(" ", "") + "_v" + wersja + ".xsd"),
+                    new XElement(p + "KodFormularza", form.Attributes(), form.Value),
+                    new XElement(p + "DataWplyniecia", doc.Received.ToString("yyyy-MM-ddTHH:mm:sszzz")));
             }
             reply(ctx, new XElement(ns + op.Response, upo == null ? null : new XElement(ns + upoNames[1], "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" + upo),
                 new XElement(ns + upoNames[2], upo == null ? 300 : 200),
