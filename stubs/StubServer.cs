@@ -36,6 +36,7 @@ namespace BrineNor.Stubs
             Vies.Register(this);
             Mdr.Register(this);
             Jpk.Register(this);
+            Gateway.Register(this);
         }
 
         public void Route(string host, Handler handler)
