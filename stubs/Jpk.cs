@@ -306,19 +306,14 @@ namespace BrineNor.Stubs
                 new XElement(n + "DataWplywu", time(u.Time)))).ToString();
         }
 
-        /// <summary>Parts of a multipart body (related or form-data) by Content-ID or field name; "@name" holds its file name.</summary>
+        /// <summary>Parts of a multipart body by Content-ID or field name; "@name" holds its file name.</summary>
         private static Dictionary<string, string> multipart(HttpListenerContext ctx)
         {
-            string boundary = "--" + Regex.Match(ctx.Request.ContentType ?? "", "boundary=\"?([^\";]+)").Groups[1].Value;
             var parts = new Dictionary<string, string>();
-            foreach (string chunk in StubServer.ReadBody(ctx).Split(new[] { boundary }, StringSplitOptions.None).Skip(1))
+            foreach (var p in StubServer.Multipart(ctx))
             {
-                var m = Regex.Match(chunk, @"^\r?\n(.*?)\r?\n\r?\n(.*)$", RegexOptions.Singleline);
-                var name = Regex.Match(m.Groups[1].Value, @"(?<!\w)name=""([^""]*)""|Content-ID:\s*<([^>]*)>", RegexOptions.IgnoreCase);
-                if (!m.Success || !name.Success) continue;
-                string key = name.Groups[1].Value + name.Groups[2].Value;
-                parts[key] = Regex.Replace(m.Groups[2].Value, @"\r?\n\z", "");
-                parts["@" + key] = Regex.Match(m.Groups[1].Value, @"filename=""([^""]*)""").Groups[1].Value;
+                parts[p.Item1] = p.Item3;
+                parts["@" + p.Item1] = p.Item2;
             }
             return parts;
         }

@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -77,9 +76,9 @@ namespace BrineNor.Stubs
                 Doc doc;
                 lock (docs) docs.TryGetValue(m.Groups[1].Value, out doc);
                 if (doc == null)
-                    StubServer.Json(ctx, 400, json(new Error { KodBledu = 10, OpisBledu = "Nie znaleziono dokumentu o podanym identyfikatorze", RequestId = m.Groups[1].Value, DodatkoweInformacje = "" }));
+                    StubServer.Json(ctx, 400, JsonData.Write(new Error { KodBledu = 10, OpisBledu = "Nie znaleziono dokumentu o podanym identyfikatorze", RequestId = m.Groups[1].Value, DodatkoweInformacje = "" }));
                 else if (m.Groups[2].Value == "status")
-                    StubServer.Json(ctx, 200, json(new Answer { RequestId = doc.Id, Kod = 200, Opis = "Operacja zakończona sukcesem" }));
+                    StubServer.Json(ctx, 200, JsonData.Write(new Answer { RequestId = doc.Id, Kod = 200, Opis = "Operacja zakończona sukcesem" }));
                 else
                     StubServer.Reply(ctx, 200, "application/xml", upo(doc));
             }
@@ -89,13 +88,13 @@ namespace BrineNor.Stubs
         private void upload(HttpListenerContext ctx)
         {
             string id = Guid.NewGuid().ToString();
-            var parts = multipart(ctx);
+            var parts = StubServer.Multipart(ctx);
             var errors = new List<Error>();
             Action<int, string, string> refuse = (kod, opis, info) =>
                 errors.Add(new Error { KodBledu = kod, OpisBledu = opis, RequestId = id, DodatkoweInformacje = info });
             Meta meta = null;
             string xml = parts.Where(p => p.Item1 == "xml").Select(p => p.Item3).FirstOrDefault();
-            try { meta = parse<Meta>(parts.First(p => p.Item1 == "meta").Item3); }
+            try { meta = JsonData.Parse<Meta>(parts.First(p => p.Item1 == "meta").Item3); }
             catch (Exception ex) { refuse(1, "Nieprawidłowe metadane dokumentu", ex.Message); }
             if (xml == null) refuse(2, "Brak dokumentu (część xml)", "");
             if (meta != null && string.IsNullOrWhiteSpace(meta.Email)) refuse(3, "Brak adresu e-mail", "");
@@ -119,13 +118,13 @@ namespace BrineNor.Stubs
             if (xml != null && sigs.Count == 0 && !signedInside) refuse(7, "Brak podpisu dokumentu", "");
             if (errors.Count > 0)
             {
-                StubServer.Json(ctx, 400, json(errors.ToArray()));
+                StubServer.Json(ctx, 400, JsonData.Write(errors.ToArray()));
                 return;
             }
             var doc = new Doc { Id = id, Email = meta.Email, NazwaPliku = meta.NazwaPliku, Xml = xml, Received = DateTime.Now };
             doc.Signatures.AddRange(sigs.Select(p => p.Item2));
             lock (docs) docs[id] = doc;
-            StubServer.Json(ctx, 201, json(new Answer { RequestId = id, Kod = 100, Opis = "Przyjęto do przetwarzania" }));
+            StubServer.Json(ctx, 201, JsonData.Write(new Answer { RequestId = id, Kod = 100, Opis = "Przyjęto do przetwarzania" }));
         }
 
         private static string upo(Doc doc)
@@ -142,41 +141,9 @@ namespace BrineNor.Stubs
             return x.Declaration + "\n" + x;
         }
 
-        /// <summary>The parts of a multipart/form-data body: (name, filename, content). WebAPIClient
-        /// ends its lines with the platform's newline, so a line end is CRLF or LF.</summary>
-        private static List<Tuple<string, string, string>> multipart(HttpListenerContext ctx)
-        {
-            var list = new List<Tuple<string, string, string>>();
-            var bm = Regex.Match(ctx.Request.ContentType ?? "", "boundary=\"?([^\";]+)");
-            if (!bm.Success) return list;
-            string body = StubServer.ReadBody(ctx);
-            string[] parts = Regex.Split(body, @"(?:\A|\r?\n)--" + Regex.Escape(bm.Groups[1].Value));
-            for (int i = 1; i < parts.Length && !parts[i].StartsWith("--"); i++)
-            {
-                var pm = Regex.Match(parts[i], @"\A[ \t]*\r?\n(.*?)\r?\n\r?\n(.*)\z", RegexOptions.Singleline);
-                if (!pm.Success) continue;
-                var name = Regex.Match(pm.Groups[1].Value, "(?:^|;)\\s*name=\"([^\"]*)\"", RegexOptions.Multiline);
-                var file = Regex.Match(pm.Groups[1].Value, "filename=\"([^\"]*)\"");
-                list.Add(Tuple.Create(name.Groups[1].Value, file.Groups[1].Value, pm.Groups[2].Value));
-            }
-            return list;
-        }
-
         private static string hex(byte[] b)
         {
             return BitConverter.ToString(b).Replace("-", "");
-        }
-
-        private static T parse<T>(string s)
-        {
-            return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(s)));
-        }
-
-        private static string json(object o)
-        {
-            var ms = new MemoryStream();
-            new DataContractJsonSerializer(o.GetType()).WriteObject(ms, o);
-            return Encoding.UTF8.GetString(ms.ToArray());
         }
     }
 }

@@ -10,6 +10,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace BrineNor.Stubs
@@ -93,6 +94,26 @@ namespace BrineNor.Stubs
                 ctx.Request.InputStream.CopyTo(ms);
                 return ms.ToArray();
             }
+        }
+
+        /// <summary>The parts of a multipart body (form-data or related): (field name or Content-ID, filename,
+        /// content). The clients end their lines with the platform's newline, so a line end is CRLF or LF.</summary>
+        public static List<Tuple<string, string, string>> Multipart(HttpListenerContext ctx)
+        {
+            var list = new List<Tuple<string, string, string>>();
+            var bm = Regex.Match(ctx.Request.ContentType ?? "", "boundary=\"?([^\";]+)");
+            if (!bm.Success) return list;
+            string body = ReadBody(ctx);
+            string[] parts = Regex.Split(body, @"(?:\A|\r?\n)--" + Regex.Escape(bm.Groups[1].Value));
+            for (int i = 1; i < parts.Length && !parts[i].StartsWith("--"); i++)
+            {
+                var pm = Regex.Match(parts[i], @"\A[ \t]*\r?\n(.*?)\r?\n\r?\n(.*)\z", RegexOptions.Singleline);
+                if (!pm.Success) continue;
+                var name = Regex.Match(pm.Groups[1].Value, "(?:^|;)\\s*name=\"([^\"]*)\"|^Content-ID:\\s*<([^>]*)>", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                var file = Regex.Match(pm.Groups[1].Value, "filename=\"([^\"]*)\"");
+                list.Add(Tuple.Create(name.Groups[1].Value + name.Groups[2].Value, file.Groups[1].Value, pm.Groups[2].Value));
+            }
+            return list;
         }
 
         public static void Reply(HttpListenerContext ctx, int status, string contentType, string body)
