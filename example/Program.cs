@@ -38,7 +38,7 @@ namespace BrineNor.Host
             var host = new Program(Console.Out);
             try
             {
-                using (TextReader r = args.Length > 0 ? new StreamReader(args[0]) : Console.In)
+                using (TextReader r = args.Length > 0 ? new StreamReader(args[0], Encoding.Default) : Console.In)
                 {
                     string line;
                     while ((line = r.ReadLine()) != null) host.Run(line);
@@ -198,6 +198,7 @@ namespace BrineNor.Host
             if (value is DateTime) return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             if (value is string || value.GetType().IsPrimitive || value is decimal)
                 return Convert.ToString(value, CultureInfo.InvariantCulture);
+            if (value is IEnumerable) return value.ToString();
             var props = value.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance);
             if (props.Length == 0) return value.ToString();
             return string.Join(", ", props.Select(p => p.Name + "=" + format(p.GetValue(value))));

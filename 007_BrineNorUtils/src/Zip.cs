@@ -39,7 +39,7 @@ namespace BrineNor.Utils
 		void DeleteFile(String fileName);
 		[DispId(13)]
 		void AddFileAsBase64(String fileName, String content);
-		[DispId(13)]
+		[DispId(15)]
 		void ZipFiles(String zipFile, String files);
 		[DispId(14)]
 		void UnzipFiles(String zipFile, String folder);

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using BrineNor.Stubs;
 using BrineNor.Utils;
+using BrineNor.Utils.Interfaces;
 using Xunit;
 
 namespace BrineNor.Tests
@@ -47,7 +48,7 @@ namespace BrineNor.Tests
         [Fact]
         public void FindByBankAccountOnTestGate()
         {
-            var w = new WPChecker();
+            IWPChecker w = new WPChecker();
             w.Connect("T");
             w.FindByBankAccount("12191010487560480635817839", new DateTime(2024, 5, 1));
             Assert.Equal(("7948219938", "71049746550758", "PARKOWA 5, 78-100 KOŁOBRZEG", true), (w.Nip, w.Regon, w.Adres, w.KontaWirtualne));

@@ -97,5 +97,6 @@ namespace BrineNor.Utils.Interfaces
         DateTime DataZapytania { get; }
         void CheckByRegon(string account, string regon, DateTime date);
         void StatusByNip(string nip, DateTime date);
+        void Connect(string gate);
     }
 }
