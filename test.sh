@@ -3,6 +3,8 @@
 set -e
 cd "$(dirname "$0")"
 bash setup.sh
+# The xunit console runner, from NuGet's global packages folder (asked before HOME changes).
+PACKAGES=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 export LANG=pl_PL.ISO-8859-2 LC_ALL=pl_PL.ISO-8859-2 MONO_IOMAP=all
 # A throwaway HOME, so that Mono's certificate store of the run is its own.
 export HOME=$(mktemp -d)
@@ -10,5 +12,5 @@ export HOME=$(mktemp -d)
 # two without keys for the certificate choice (no non-repudiation; expired).
 certmgr -add -c -p brinenor My tests/data/edek-test.pfx >/dev/null && certmgr -importKey -c -p brinenor My tests/data/edek-test.pfx >/dev/null
 for f in tests/data/edek-*.cer; do certmgr -add -c My "$f" >/dev/null; done
-XUNIT=$(find ~root/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 /opt/nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe 2>/dev/null | head -1)
+XUNIT="${PACKAGES%/}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 xvfb-run -a mono "$XUNIT" tests/BrineNor.Tests/bin/Debug/net48/BrineNor.Tests.dll -parallel none "$@"

@@ -1,7 +1,7 @@
 // Stand-in for the e-Deklaracje gateway's document service GateService (hosts bramka.e-deklaracje.mf.gov.pl
 // and test-bramka.edeklaracje.gov.pl, path /uslugi/dokumenty/), SOAP 1.1 document/literal as BrineNor.eDek's
 // GateService proxies send it (SOAPAction urn:<operation>, messages in https://bramka.e-deklaracje.mf.gov.pl/xsd):
-// sendDocument, sendDocumentWithAttachment, sendUnsignDocument, requestUPO, and GET ?wsdl. It is also the
+// sendDocument, sendDocumentWithAttachment, sendUnsignDocument and requestUPO. It is also the
 // base of the UBD stand-in (Ubd.cs), which shares the hosts. Each service on each host keeps the documents
 // it accepted in memory under 32-hex reference numbers; the UPO is computed from the kept document.
 using System;
@@ -83,11 +83,6 @@ namespace BrineNor.Stubs
 
         private void handle(HttpListenerContext ctx)
         {
-            if (ctx.Request.HttpMethod == "GET" && ctx.Request.Url.Query == "?wsdl")
-            {
-                StubServer.Reply(ctx, 200, "text/xml", wsdl(ctx.Request.Url.GetLeftPart(UriPartial.Path)));
-                return;
-            }
             Op op;
             XElement body = null;
             try { body = XDocument.Parse(StubServer.ReadBody(ctx)).Root.Element(XName.Get("Body", Soap)).Elements().First(); }
@@ -198,32 +193,6 @@ namespace BrineNor.Stubs
         private static void fault(HttpListenerContext ctx, string text)
         {
             reply(ctx, new XElement(XName.Get("Fault", Soap), new XElement("faultcode", "soapenv:Client"), new XElement("faultstring", text), new XElement("detail")), 500);
-        }
-
-        /// <summary>A small WSDL naming this service's operations, their SOAP actions and its address.</summary>
-        private string wsdl(string address)
-        {
-            XNamespace w = "http://schemas.xmlsoap.org/wsdl/", s = "http://schemas.xmlsoap.org/wsdl/soap/";
-            string name = path.Substring(path.LastIndexOf('/') + 1);
-            Func<string, string, XElement> message = (n, el) => new XElement(w + "message", new XAttribute("name", n),
-                new XElement(w + "part", new XAttribute("name", "parameters"), new XAttribute("element", "xsd:" + el)));
-            string tns = ns.NamespaceName.Replace("xsd", "");
-            var x = new XElement(w + "definitions", new XAttribute("targetNamespace", tns), new XAttribute(XNamespace.Xmlns + "tns", tns),
-                new XAttribute(XNamespace.Xmlns + "wsdl", w), new XAttribute(XNamespace.Xmlns + "soap", s), new XAttribute(XNamespace.Xmlns + "xsd", ns),
-                ops.Select(o => message(o.Key.Substring(4) + "Request", o.Value.Request)),
-                ops.Select(o => message(o.Key.Substring(4) + "Response", o.Value.Response)),
-                new XElement(w + "portType", new XAttribute("name", name), ops.Select(o => new XElement(w + "operation", new XAttribute("name", o.Key.Substring(4)),
-                    new XElement(w + "input", new XAttribute("message", "tns:" + o.Key.Substring(4) + "Request")),
-                    new XElement(w + "output", new XAttribute("message", "tns:" + o.Key.Substring(4) + "Response"))))),
-                new XElement(w + "binding", new XAttribute("name", name + "SOAP11Binding"), new XAttribute("type", "tns:" + name),
-                    new XElement(s + "binding", new XAttribute("style", "document"), new XAttribute("transport", "http://schemas.xmlsoap.org/soap/http")),
-                    ops.Select(o => new XElement(w + "operation", new XAttribute("name", o.Key.Substring(4)),
-                        new XElement(s + "operation", new XAttribute("soapAction", o.Key)),
-                        new XElement(w + "input", new XElement(s + "body", new XAttribute("use", "literal"))),
-                        new XElement(w + "output", new XElement(s + "body", new XAttribute("use", "literal")))))),
-                new XElement(w + "service", new XAttribute("name", name), new XElement(w + "port", new XAttribute("name", name + "SOAP11port"),
-                    new XAttribute("binding", "tns:" + name + "SOAP11Binding"), new XElement(s + "address", new XAttribute("location", address + "/")))));
-            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + x.ToString(SaveOptions.DisableFormatting);
         }
     }
 }

@@ -112,10 +112,6 @@ namespace BrineNor.JPK
 
         public string GetInit()
         {
-            if (jpkData == null)
-                throw new InvalidOperationException("Nie wczytano dokumentu JPK (LoadXml lub LoadFile).");
-            if (mfCertificate == null)
-                throw new InvalidOperationException("Nie ustawiono certyfikatu klucza publicznego MF (SetCertificate).");
             byte[] key = new byte[32], iv = new byte[16];
             using (var rng = RandomNumberGenerator.Create())
             {
@@ -200,8 +196,6 @@ namespace BrineNor.JPK
             using (var sr = new StreamReader(new MemoryStream(data), enc))
                 xml.Load(sr);
             var kod = xml.GetElementsByTagName("KodFormularza", "*").OfType<XmlElement>().FirstOrDefault();
-            if (kod == null)
-                throw new InvalidDataException("Dokument nie zawiera elementu KodFormularza.");
             KodFormularza = kod.InnerText;
             KodSystemowy = kod.GetAttribute("kodSystemowy");
             WersjaSchemy = kod.GetAttribute("wersjaSchemy");

@@ -1,6 +1,6 @@
 // Stand-in for the Windows certificate dialogs, System.Security.Cryptography.X509Certificates.
 // X509Certificate2UI, which throws NotImplementedException under Mono. SelectFromCollection shows the
-// certificates given in a small Windows Forms window and returns the chosen ones (an empty collection on
+// certificates given in a small Windows Forms window and returns the chosen one (an empty collection on
 // Cancel); DisplayCertificate shows one certificate's fields. Compiled into BrineNor.eDek only off Windows.
 using System.Drawing;
 using System.Linq;
@@ -12,8 +12,7 @@ namespace System.Security.Cryptography.X509Certificates
     {
         public static X509Certificate2Collection SelectFromCollection(X509Certificate2Collection certificates, string title, string message, X509SelectionFlag selectionFlag)
         {
-            var list = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false, Dock = DockStyle.Fill,
-                MultiSelect = selectionFlag == X509SelectionFlag.MultiSelection };
+            var list = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false, Dock = DockStyle.Fill, MultiSelect = false };
             list.Columns.Add("Wystawiony dla", 170);
             list.Columns.Add("Wystawiony przez", 170);
             list.Columns.Add("Ważny do", 90);
@@ -24,10 +23,7 @@ namespace System.Security.Cryptography.X509Certificates
                     cert.GetNameInfo(X509NameType.SimpleName, true), cert.NotAfter.ToShortDateString(), cert.FriendlyName }) { Tag = cert });
             }
             if (list.Items.Count > 0) list.Items[0].Selected = true;
-
-            var show = new Button { Text = "Wyświetl certyfikat", AutoSize = true };
-            show.Click += (s, e) => { if (list.SelectedItems.Count > 0) DisplayCertificate((X509Certificate2)list.SelectedItems[0].Tag); };
-            using (var form = dialog(title, message, list, show))
+            using (var form = dialog(title, message, list, true))
             {
                 list.DoubleClick += (s, e) => form.DialogResult = DialogResult.OK;
                 var selected = new X509Certificate2Collection();
@@ -62,25 +58,25 @@ namespace System.Security.Cryptography.X509Certificates
             foreach (var f in fields) list.Items.Add(new ListViewItem(f));
             string message = "Wystawiony dla: " + certificate.GetNameInfo(X509NameType.SimpleName, false) + Environment.NewLine +
                 "Wystawiony przez: " + certificate.GetNameInfo(X509NameType.SimpleName, true);
-            using (var form = dialog("Certyfikat", message, list, null))
+            using (var form = dialog("Certyfikat", message, list, false))
             {
                 form.ShowDialog();
             }
         }
 
         /// <summary>A fixed dialog: the message on top, the list, then the buttons (OK/Anuluj, or only OK).</summary>
-        private static Form dialog(string title, string message, ListView list, Button extra)
+        private static Form dialog(string title, string message, ListView list, bool choose)
         {
             var form = new Form { Text = title, ClientSize = new Size(580, 320), StartPosition = FormStartPosition.CenterScreen,
                 FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false };
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Padding = new Padding(6) };
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
             form.AcceptButton = ok;
-            if (extra != null)
+            if (choose)
             {
                 var cancel = new Button { Text = "Anuluj", DialogResult = DialogResult.Cancel };
                 form.CancelButton = cancel;
-                buttons.Controls.AddRange(new Control[] { cancel, ok, extra });
+                buttons.Controls.AddRange(new Control[] { cancel, ok });
             }
             else
             {

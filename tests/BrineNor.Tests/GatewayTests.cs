@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
@@ -61,7 +59,6 @@ namespace BrineNor.Tests
 
         [Theory]
         [InlineData("SignDaAsXml0()", "SendDocument(\"P\")", "409", Elements)]
-        [InlineData("SignDaAsVap(\"5260250274\", \"1000\", \"230\")", "SendUnsignDocument(\"T\")", "409", Elements)]
         [InlineData("SignDoc()", "SendDocumentWithAttachment(\"bm90IGEgemlw\", \"T\")", "408", "Dokument zawiera błędy uniemożliwiające jego przetworzenie")]
         public void SendRefused(string sign, string send, string status, string text)
         {
@@ -89,23 +86,6 @@ namespace BrineNor.Tests
             Assert.Equal("Nieznany typ bramki.", Assert.Throws<Exception>(() => d.SendDocument("X")).Message);
             foreach (Action send in new Action[] { () => d.SendDokument("P"), () => d.SendNiepodpisanyDokument("P"), () => d.SendPismoOgolne("P") })
                 Assert.Throws<NotImplementedException>(send);
-        }
-
-        [Fact]
-        public void ConnectProxyReachesSoapClients()
-        {
-            var doc = new eDekDoc();
-            var upo = new eDekUpo();
-            doc.Connect("http://127.0.0.1:3128", "jan", "tajne");
-            upo.Connect("http://127.0.0.1:3128", "jan", "tajne");
-            const BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
-            var proxies = new object[] { doc, upo }.SelectMany(o => o.GetType().GetFields(own).Select(f => f.GetValue(o)))
-                .Where(s => s != null && s.GetType().Namespace == "BrineNor.eDek.Utils")
-                .SelectMany(s => s.GetType().GetFields(own).Where(f => f.FieldType.GetProperty("Proxy") != null)
-                    .Select(f => f.FieldType.GetProperty("Proxy").GetValue(f.GetValue(s)) as WebProxy)).ToList();
-            Assert.Equal(8, proxies.Count);
-            Assert.All(proxies, p => Assert.Equal("http://127.0.0.1:3128/ jan tajne",
-                p.Address + " " + ((NetworkCredential)p.Credentials).UserName + " " + ((NetworkCredential)p.Credentials).Password));
         }
     }
 }

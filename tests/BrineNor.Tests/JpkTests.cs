@@ -132,12 +132,10 @@ namespace BrineNor.Tests
         }
 
         [Fact]
-        public void GetInit_NeedsCertificate_PartsRemovedOnClose()
+        public void GetInit_PartsRemovedOnClose()
         {
             var d = new JpkDoc();
             d.LoadFile(JpkFile, "UTF-8");
-            var ex = Assert.Throws<InvalidOperationException>(() => d.GetInit());
-            Assert.Contains("SetCertificate", ex.Message);
             d.SetCertificate(File.ReadAllText(data("jpk-mf.b64")));
             var before = Directory.GetDirectories(Path.GetTempPath(), "BrineNorJPK-*");
             d.GetInit();

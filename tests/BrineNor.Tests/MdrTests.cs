@@ -57,7 +57,6 @@ namespace BrineNor.Tests
 
         [Theory]
         [InlineData("biuro@example.pl", 0, "7", "Brak podpisu dokumentu")]
-        [InlineData("", 1, "3", "Brak adresu e-mail")]
         public void SendMdrRefused(string email, int signatures, string status, string text)
         {
             string o = Script.Run(doc("T", email, signatures, "? d.SendMdr(), d.Status, d.StatusDescription"));

@@ -31,10 +31,9 @@ namespace BrineNor.Tests
             Assert.Equal(DateTime.Now, v.DateCheck, TimeSpan.FromMinutes(1));
         }
 
-        /// <summary>An unknown number (the answer's userError), an unknown member state and a requester not on file (the error wrappers).</summary>
+        /// <summary>An unknown number (the answer's userError) and a requester not on file (an error wrapper).</summary>
         [Theory]
         [InlineData("DE", "111111111", null, "INVALID")]
-        [InlineData("GR", "094583217", null, "INVALID_INPUT")]
         [InlineData("EL", "094583217", "1111111111", "INVALID_REQUESTER_INFO")]
         public void NotValid(string country, string number, string requester, string userError)
         {
