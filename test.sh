@@ -12,5 +12,7 @@ export HOME=$(mktemp -d)
 # two without keys for the certificate choice (no non-repudiation; expired).
 certmgr -add -c -p brinenor My tests/data/edek-test.pfx >/dev/null && certmgr -importKey -c -p brinenor My tests/data/edek-test.pfx >/dev/null
 for f in tests/data/edek-*.cer; do certmgr -add -c My "$f" >/dev/null; done
+# Jan Testowy and the expired one are self-signed: trusted as roots, so their chains verify; Anna Zwykla's is not.
+certmgr -add -c -p brinenor Trust tests/data/edek-test.pfx >/dev/null && certmgr -add -c Trust tests/data/edek-expired.cer >/dev/null
 XUNIT="${PACKAGES%/}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 xvfb-run -a mono "$XUNIT" tests/BrineNor.Tests/bin/Debug/net48/BrineNor.Tests.dll -parallel none "$@"

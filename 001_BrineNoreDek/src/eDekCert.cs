@@ -106,8 +106,7 @@ namespace BrineNor.eDek
         {
             X509Chain certChain = new X509Chain();
             certChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-            certChain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
-            certChain.ChainPolicy.VerificationFlags |= X509VerificationFlags.AllowUnknownCertificateAuthority;
+            certChain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
 
             var certStore = new X509Store(StoreName.TrustedPeople, StoreLocation.CurrentUser);
             certChain.ChainPolicy.ExtraStore.AddRange(certStore.Certificates);
@@ -131,7 +130,7 @@ namespace BrineNor.eDek
             X509Chain certChain = new X509Chain();
             certChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             certChain.ChainPolicy.VerificationTime = sigTime;
-            certChain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+            certChain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
 
             var certStore = new X509Store(StoreName.TrustedPeople, StoreLocation.CurrentUser);
             certChain.ChainPolicy.ExtraStore.AddRange(certStore.Certificates);
@@ -162,8 +161,7 @@ namespace BrineNor.eDek
         {
             X509Chain certChain = new X509Chain();
             certChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-            certChain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;
-            certChain.ChainPolicy.VerificationFlags |= X509VerificationFlags.AllowUnknownCertificateAuthority;
+            certChain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
 
             var certStore = new X509Store(StoreName.TrustedPeople, StoreLocation.CurrentUser);
             certChain.ChainPolicy.ExtraStore.AddRange(certStore.Certificates);
@@ -187,7 +185,7 @@ namespace BrineNor.eDek
             X509Chain certChain = new X509Chain();
             certChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             certChain.ChainPolicy.VerificationTime = sigTime;
-            certChain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+            certChain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
 
             var certStore = new X509Store(StoreName.TrustedPeople, StoreLocation.CurrentUser);
             certChain.ChainPolicy.ExtraStore.AddRange(certStore.Certificates);

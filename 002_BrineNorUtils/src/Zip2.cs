@@ -199,10 +199,16 @@ namespace BrineNor.Utils
         /// </summary>
         public int GetZipSize()
         {
+            if (zip.Mode != ZipArchiveMode.Read)
+            {
+                // In Create and Update mode the entries and the central directory are written only
+                // on dispose: the archive is finished and opened again for further changes.
+                zip.Dispose();
+                zipStream.Position = 0;
+                zip = new ZipArchive(zipStream, ZipArchiveMode.Update, true);
+            }
             zipStream.Flush();
-            // The length of an archive being written in Create or Update mode does not yet include
-            // the central directory, which is written only on close. The cast truncates archives
-            // larger than int.MaxValue bytes.
+            // The cast truncates archives larger than int.MaxValue bytes.
             return (int)zipStream.Length;
         }
         

@@ -61,7 +61,6 @@ namespace BrineNor.MDR
             }
             catch (WebAPIException ex)
             {
-                RefId = "";
                 Status = "HTTPError";
                 StatusDescription = string.Format("{0} - {1}\n{2}", ex.HTTPStatus, ex.HTTPStatusDescription, ex.HTTPContent ?? "");
                 return false;
@@ -84,7 +83,6 @@ namespace BrineNor.MDR
             }
             catch (WebAPIException ex)
             {
-                RefId = "";
                 Status = "HTTPError";
                 StatusDescription = string.Format("{0} - {1}\n{2}", ex.HTTPStatus, ex.HTTPStatusDescription, ex.HTTPContent ?? "");
                 return false;

@@ -277,7 +277,10 @@ namespace BrineNor.Utils
                 .Select(o => o.PagNo);
             this.pageCount = numbersOfPages.Max();
             // The caches are emptied on each load. Fonts, pens and brushes from an earlier file
-            // are not reused for the next one.
+            // are disposed, not reused for the next one.
+            this.fonts?.ForEach(f => f.Dispose());
+            this.pens?.ForEach(p => p.Dispose());
+            this.brushes?.ForEach(b => b.Dispose());
             this.fonts = new List<Font>();
             this.pens = new List<Pen>();
             this.brushes = new List<SolidBrush>();
@@ -358,6 +361,9 @@ namespace BrineNor.Utils
                 .lista
                 .Select(o => o.PagNo);
             this.pageCount = numbersOfPages.Max();
+            this.fonts?.ForEach(f => f.Dispose());
+            this.pens?.ForEach(p => p.Dispose());
+            this.brushes?.ForEach(b => b.Dispose());
             this.fonts = new List<Font>();
             this.pens = new List<Pen>();
             this.brushes = new List<SolidBrush>();

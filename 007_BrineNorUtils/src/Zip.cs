@@ -80,6 +80,7 @@ namespace BrineNor.Utils
 		}
 		public void ReadFromFile(String zipFile)
 		{
+			CloseZip(); // the archive read before keeps its file open until disposed
 			var opts = new ReadOptions();
 			opts.Encoding = Encoding.GetEncoding(852); //Europa Środkowa (DOS)
 			zip = ZipFile.Read(zipFile, opts);
@@ -178,14 +179,20 @@ namespace BrineNor.Utils
 		public void UnzipFiles(string zipFile, String folder)
 		{
 			ReadFromFile(zipFile);
-			// Every entry is checked before ExtractAll, so one bad name throws before any file is
-			// written.
-			foreach (var entry in zip.Entries)
+			try
 			{
-				checkEntryInsideFolder(entry, folder);
+				// Every entry is checked before ExtractAll, so one bad name throws before any file is
+				// written.
+				foreach (var entry in zip.Entries)
+				{
+					checkEntryInsideFolder(entry, folder);
+				}
+				zip.ExtractAll(folder);
 			}
-			zip.ExtractAll(folder);
-			zip.Dispose();
+			finally
+			{
+				zip.Dispose();
+			}
 		}
 		#region IDisposable
 		public void Dispose()
@@ -198,6 +205,7 @@ namespace BrineNor.Utils
 		{
 			if (!disposed)
 			{
+				if (disposing) CloseZip();
 				// Delete errors are swallowed so that neither Dispose nor the finalizer throws.
 				try {
 					File.Delete(tmpFile);

@@ -33,12 +33,16 @@ namespace BrineNor.Tests
         }
 
         [Fact]
-        public void VerifyNowIgnoresValidityVerifyAtDateDoesNot()
+        public void VerifyChecksValidityAndTrustedRoot()
         {
             string expired = "c.FindCertificate(\"81D708F0C6C9F08923177BC4B8F0A779B89D1AF8\")";
-            Assert.Equal("ok\n", Script.Run("c = CREATEOBJECT(\"BrineNor.eDek.Cert.2\")", expired, "c.VerifyCertificate()", "c.VerifyCertificate({^2019-06-30})", "? \"ok\""));
-            var ex = Record.Exception(() => Script.Run("c = CREATEOBJECT(\"BrineNor.eDek.Cert.2\")", expired, "c.VerifyCertificate({^2020-06-30})"));
-            Assert.Contains("NotTimeValid", ex.Message);
+            Assert.Equal("ok\n", Script.Run("c = CREATEOBJECT(\"BrineNor.eDek.Cert.2\")", expired, "c.VerifyCertificate({^2019-06-30})", "? \"ok\""));
+            foreach (string verify in new[] { "c.VerifyCertificate()", "c.VerifyCertificate({^2020-06-30})" })
+                Assert.Contains("NotTimeValid", Record.Exception(() => Script.Run("c = CREATEOBJECT(\"BrineNor.eDek.Cert.2\")", expired, verify)).Message);
+            // Anna Zwykla's self-signed certificate is not in the trusted root store (test.sh trusts the other two).
+            foreach (string verify in new[] { "c.VerifyCertificate()", "c.VerifyCertificate({^2030-06-30})" })
+                Assert.Contains("UntrustedRoot", Record.Exception(() => Script.Run("c = CREATEOBJECT(\"BrineNor.eDek.Cert.2\")",
+                    "c.FindCertificate(\"4C73D5B43071A18991F9FE02848CEAAD39901BA8\")", verify)).Message);
         }
 
         [Fact]

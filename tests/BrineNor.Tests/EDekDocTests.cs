@@ -90,7 +90,7 @@ namespace BrineNor.Tests
             Assert.Equal(".F.\nPodpis niezgodny\n\n", check(signed.Replace("5260250274", "5260250275")));
             Assert.Equal(".F.\nDokument nie jest podpisany\n\n", check(EDek.Doc));
             string own = EDek.Cert(), foreign = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "edek-plain.cer")));
-            Assert.Equal(".F.\nPodpis niezgodny\nNiezgodne dane certyfikatu: \"Issuer\"\n\n", check(signed.Replace(own, foreign)));
+            Assert.Equal(".F.\nPodpis niezgodny\nUntrustedRoot\nNiezgodne dane certyfikatu: \"Issuer\"\n\n", check(signed.Replace(own, foreign)));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
+using BrineNor.Stubs;
 using Xunit;
 
 namespace BrineNor.Tests
@@ -61,6 +62,25 @@ namespace BrineNor.Tests
         {
             string o = Script.Run(doc("T", email, signatures, "? d.SendMdr(), d.Status, d.StatusDescription"));
             Assert.Equal(".F.\n" + status + "\n" + text + "\n\n", o);
+        }
+
+        [Fact]
+        public void SendMdrKeepsRefIdWhenStatusFails()
+        {
+            var mdr = new Mdr();
+            Stub.Server.Route("mdr-testte.mf.gov.pl", (ctx, path) =>
+            {
+                if (path.EndsWith("/status")) StubServer.Reply(ctx, 503, "text/plain", "Usługa niedostępna");
+                else mdr.Handle(ctx, path);
+            });
+            try
+            {
+                string[] o = Script.Run(doc("T", "biuro@example.pl", 1, "? d.SendMdr(), d.RefId, d.Status")).Split('\n');
+                Assert.Equal(".F.", o[0]);
+                Assert.True(Guid.TryParse(o[1], out _));
+                Assert.Equal("HTTPError", o[2]);
+            }
+            finally { Mdr.Register(Stub.Server); }
         }
 
         [Fact]

@@ -41,14 +41,16 @@ namespace BrineNor.Tests
                 "z = CREATEOBJECT(\"BrineNor.Utils.Zip2\")",
                 "z.CreateZip(\"\")",
                 "z.AddFileContent(\"a.txt\", \"zażółć gęślą jaźń\")",
+                "? z.GetZipSize()",
                 "c = z.GetZipContent()",
+                $"STRTOFILE(c, \"{d}/c.zip\")",
                 "y = CREATEOBJECT(\"BrineNor.Utils.Zip2\")",
                 "y.LoadZipContent(c)",
                 "y.AddFileContent(\"b.txt\", \"drugi\")",
                 $"y.SaveZip(\"{d}/m.zip\")",
                 $"y.OpenZip(\"{d}/m.zip\", \"R\")",
                 "? y.GetFileCount(), y.GetFileContent(\"a.txt\"), y.GetFileContent(\"b.txt\")");
-            Assert.Equal("2\nzażółć gęślą jaźń\ndrugi\n", outp);
+            Assert.Equal($"{new FileInfo(Path.Combine(d, "c.zip")).Length}\n2\nzażółć gęślą jaźń\ndrugi\n", outp);
         }
 
         [Fact]

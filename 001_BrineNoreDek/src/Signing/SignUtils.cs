@@ -404,10 +404,10 @@ namespace BrineNor.eDek.Signing
                 }
                 csp = new CspParameters(ppt, pn, cn, sec, str);
             }
-            //Set the container as a Digital Signature container
-            csp.KeyNumber = 2;
-            // The key stays non-exportable, so signing runs inside the provider.
-            csp.Flags = CspProviderFlags.UseNonExportableKey;
+            //Use the key pair the certificate's key is stored as (signature or key exchange)
+            csp.KeyNumber = (int)MSrsaCSP.CspKeyContainerInfo.KeyNumber;
+            // The key stays non-exportable, so signing runs inside the provider; it must already exist.
+            csp.Flags = CspProviderFlags.UseNonExportableKey | CspProviderFlags.UseExistingKey;
             //return a new rsa crypto service provider from the info above and optionally by the pin code
             return new RSACryptoServiceProvider(csp);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Security.Cryptography.Xml;
@@ -149,7 +150,7 @@ namespace BrineNor.eDek.Signing
 
         /// <summary>
         /// Uses the first reference other than SignedProperties. An empty URI means the whole
-        /// document, and a "#" URI means a ds:Object. Other URIs are skipped, and null comes back
+        /// document, and a "#" URI means a ds:Object. Other or missing URIs are skipped, and null comes back
         /// if nothing matches.
         /// </summary>
         public XmlElement GetDoc()
@@ -163,7 +164,7 @@ namespace BrineNor.eDek.Signing
                     docXml = getDocWhole();
                     break;
                 }
-                else if (reference.Uri.StartsWith("#"))
+                else if (reference.Uri != null && reference.Uri.StartsWith("#"))
                 {
                     docXml = getDocObject(reference.Uri);
                     break;
@@ -185,7 +186,7 @@ namespace BrineNor.eDek.Signing
             nsmgr.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
 
             // Only signatures that are direct children of the root are removed.
-            foreach (XmlNode signature in tmpXml.DocumentElement.SelectNodes("ds" + ":" + "Signature", nsmgr))
+            foreach (XmlNode signature in tmpXml.DocumentElement.SelectNodes("ds" + ":" + "Signature", nsmgr).Cast<XmlNode>().ToList())
             {
                 tmpXml.DocumentElement.RemoveChild(signature);
             }

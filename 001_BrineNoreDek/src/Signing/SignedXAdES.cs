@@ -162,7 +162,7 @@ namespace BrineNor.eDek.Signing
                 if (r.Type == "http://uri.etsi.org/01903#SignedProperties")
                 {
                     // Compares the fragment after the leading '#'.
-                    if (r.Uri.Substring(1) == QualifyingProperties.SignedPropertiesId)
+                    if (!string.IsNullOrEmpty(r.Uri) && r.Uri.Substring(1) == QualifyingProperties.SignedPropertiesId)
                     {
                         propertiesSigned = true;
                         break;

@@ -1,6 +1,7 @@
 namespace BrineNor.MDR.Contracts
 {
     using System.Text;
+    using System.Web;
     using BrineNor.MDR.Services;
     using System.Collections.Generic;
 
@@ -32,7 +33,7 @@ namespace BrineNor.MDR.Contracts
         public string GetMeta()
         {
             StringBuilder meta = new StringBuilder();
-            meta.Append($"{{\"email\":\"{Email}\",\"nazwaPliku\":\"{NazwaPliku}\",\"sumaKontrolna\":{{\"md5\":\"{MD5}\",\"sha\":\"{SHA2}\"}}}}");
+            meta.Append($"{{\"email\":\"{HttpUtility.JavaScriptStringEncode(Email)}\",\"nazwaPliku\":\"{HttpUtility.JavaScriptStringEncode(NazwaPliku)}\",\"sumaKontrolna\":{{\"md5\":\"{MD5}\",\"sha\":\"{SHA2}\"}}}}");
             return meta.ToString();
         }
     }
