@@ -37,10 +37,10 @@ namespace BrineNor.eDek
             certStore.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection certCollection = certStore.Certificates;
             certStore.Close();
-            X509Certificate2Collection certCollection1 = certCollection.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.NonRepudiation, false);
-            X509Certificate2Collection certCollection2 = certCollection1.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+            X509Certificate2Collection nonRepudiationCerts = certCollection.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.NonRepudiation, false);
+            X509Certificate2Collection timeValidCerts = nonRepudiationCerts.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
 
-            X509Certificate2Collection selected = X509Certificate2UI.SelectFromCollection(certCollection2, "Wybór certyfikatu", "Wybierz certyfikat, którego chcesz użyć.", X509SelectionFlag.SingleSelection);
+            X509Certificate2Collection selected = X509Certificate2UI.SelectFromCollection(timeValidCerts, "Wybór certyfikatu", "Wybierz certyfikat, którego chcesz użyć.", X509SelectionFlag.SingleSelection);
 
             if (selected.Count == 0)
             {
@@ -210,13 +210,13 @@ namespace BrineNor.eDek
             certStore.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection certCollection = certStore.Certificates;
 
-            X509Certificate2Collection cert = certCollection.Find(X509FindType.FindByThumbprint, hash, false);
+            X509Certificate2Collection matches = certCollection.Find(X509FindType.FindByThumbprint, hash, false);
             certStore.Close();
 
-            if (cert.Count == 0)
+            if (matches.Count == 0)
                 throw new Exception("Nie znaleziono certyfikatu.");
 
-            return cert[0];
+            return matches[0];
         }
     }
 }

@@ -44,26 +44,22 @@ namespace BrineNor.eDek
 
         public void SignDoc()
         {
-            System.Xml.XmlElement signedDoc = signer.SignXades(xmlDok);
-            signedDok = signedDoc;
+            signedDok = signer.SignXades(xmlDok);
         }
 
         public void SignAsXml()
         {
-            System.Xml.XmlElement signedDoc = signer.SignXadesAsXml(xmlDok);
-            signedDok = signedDoc;
+            signedDok = signer.SignXadesAsXml(xmlDok);
         }
 
         public void SignAsBase64()
         {
-            System.Xml.XmlElement signedDoc = signer.SignXadesAsBase64(xmlDok);
-            signedDok = signedDoc;
+            signedDok = signer.SignXadesAsBase64(xmlDok);
         }
 
         public void SignAsZipBase64()
         {
-            System.Xml.XmlElement signedDoc = signer.SignXadesAsZipBase64(xmlDok);
-            signedDok = signedDoc;
+            signedDok = signer.SignXadesAsZipBase64(xmlDok);
         }
 
         public string GetSignedDoc()
@@ -73,50 +69,42 @@ namespace BrineNor.eDek
 
         public void SignXmlEnveloped()
         {
-            System.Xml.XmlElement signedDoc = signer.SignXadesEnvelopedStd(xmlDok);
-            signedDok = signedDoc;
+            signedDok = signer.SignXadesEnvelopedStd(xmlDok);
         }
 
         public void SignXmlEnveloped2()
         {
-            System.Xml.XmlElement signedDoc = signer.SignXadesEnvelopedMulti(xmlDok);
-            signedDok = signedDoc;
+            signedDok = signer.SignXadesEnvelopedMulti(xmlDok);
         }
 
         public void SignDaAsXml0()
         {
-            System.Xml.XmlElement signedDoc = xmlDok;
-            signedDok = signedDoc;
+            signedDok = xmlDok;
         }
 
         public void SignDaAsXml1(string nip, string imie, string nazwisko, string dataUr, string pesel, string kwota)
         {
-            System.Xml.XmlElement signedDoc = SignDaneAutoryzujace.SignDaAsXml_v1(xmlDok, nip, imie, nazwisko, dataUr, pesel, kwota);
-            signedDok = signedDoc;
+            signedDok = SignDaneAutoryzujace.SignDaAsXml_v1(xmlDok, nip, imie, nazwisko, dataUr, pesel, kwota);
         }
 
         public void SignDaAsXml2(string nip, string imie, string nazwisko, string dataUr, string pesel, string kwota)
         {
-            System.Xml.XmlElement signedDoc = SignDaneAutoryzujace.SignDaAsXml_v2(xmlDok, nip, imie, nazwisko, dataUr, pesel, kwota);
-            signedDok = signedDoc;
+            signedDok = SignDaneAutoryzujace.SignDaAsXml_v2(xmlDok, nip, imie, nazwisko, dataUr, pesel, kwota);
         }
 
         public void SignDaAsVap(string numer, string podstawa, string podatek)
         {
-            System.Xml.XmlElement signedDoc = SignDaneAutoryzujace.SignDaAsVap_v1(xmlDok, numer, podstawa, podatek);
-            signedDok = signedDoc;
+            signedDok = SignDaneAutoryzujace.SignDaAsVap_v1(xmlDok, numer, podstawa, podatek);
         }
 
         public void SignDaAsBase64(string nip, string imie, string nazwisko, string dataUr, string pesel, string kwota)
         {
-            System.Xml.XmlElement signedDoc = SignDaneAutoryzujace.SignDaAsBase64(xmlDok, nip, imie, nazwisko, dataUr, pesel, kwota);
-            signedDok = signedDoc;
+            signedDok = SignDaneAutoryzujace.SignDaAsBase64(xmlDok, nip, imie, nazwisko, dataUr, pesel, kwota);
         }
 
         public void SignDaAsZipBase64(string nip, string imie, string nazwisko, string dataUr, string pesel, string kwota)
         {
-            System.Xml.XmlElement signedDoc = SignDaneAutoryzujace.SignDaAsZipBase64(xmlDok, nip, imie, nazwisko, dataUr, pesel, kwota);
-            signedDok = signedDoc;
+            signedDok = SignDaneAutoryzujace.SignDaAsZipBase64(xmlDok, nip, imie, nazwisko, dataUr, pesel, kwota);
         }
 
         public void Connect(string pxy = "", string usr = "", string pwd = "")
@@ -371,7 +359,7 @@ namespace BrineNor.eDek
             verifier.LoadSignedDoc(signedDok);
 
             sigverStatus = verifier.VerifySignature();
-            sigverStatusDescription = verifier.GetVeryficationErrors();
+            sigverStatusDescription = verifier.GetVerificationErrors();
             sigverCertificate = verifier.SigningCertificate;
             sigverSigningTime = verifier.QPSigningTime;
 

@@ -119,7 +119,7 @@ namespace BrineNor.eDek
             verifier.LoadSignedDoc(signedUpo);
 
             sigverStatus = verifier.VerifySignature();
-            sigverStatusDescription = verifier.GetVeryficationErrors();
+            sigverStatusDescription = verifier.GetVerificationErrors();
             sigverCertificate = verifier.SigningCertificate;
             sigverSigningTime = verifier.QPSigningTime;
 

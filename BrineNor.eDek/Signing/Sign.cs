@@ -57,7 +57,7 @@ namespace BrineNor.eDek.Signing
             xsig.PreserveWhitespace = true;
             xsig.LoadXml(xdoc.OuterXml);
 
-            appDaneAutoryzujaceVap_v1(ref xsig, numer, podstawa, podatek);
+            addDaneAutoryzujaceVap_v1(ref xsig, numer, podstawa, podatek);
 
             return xsig.DocumentElement;
         }
@@ -340,7 +340,7 @@ namespace BrineNor.eDek.Signing
             xsig.DocumentElement.AppendChild(daElement);
         }
 
-        static void appDaneAutoryzujaceVap_v1(ref XmlDocument xsig,
+        static void addDaneAutoryzujaceVap_v1(ref XmlDocument xsig,
                                         string numer,
                                         string podstawa,
                                         string podatek)
@@ -402,16 +402,16 @@ namespace BrineNor.eDek.Signing
             signatureList = xdoc.SelectNodes("//ds:Signature", nsmgr);
         }
 
-        public void LoadSigniture(XmlElement xe)
+        public void LoadSignature(XmlElement xe)
         {
             throw new NotImplementedException();
         }
-        public void LoadSigniture(string filename)
+        public void LoadSignature(string filename)
         {
             throw new NotImplementedException();
         }
 
-        public void SelectSigniture(int idx)
+        public void SelectSignature(int idx)
         {
             signatureElement = signatureList[idx] as XmlElement;
         }

@@ -71,7 +71,7 @@ namespace BrineNor.eDek.Signing
             // change to xdoc breaks the digest.
             signedXAdES.ComputeSignature();
             //add the signature to the xmlelement and return
-            xdoc.AppendChild(xdoc.OwnerDocument.ImportNode((XmlNode)signedXAdES.GetXml(), true));
+            xdoc.AppendChild(xdoc.OwnerDocument.ImportNode(signedXAdES.GetXml(), true));
             // The same element is modified in place and returned, not a copy.
             return xdoc;
         }
@@ -119,7 +119,7 @@ namespace BrineNor.eDek.Signing
             signedXAdES.AddQualifyingProperties(xp);
             signedXAdES.ComputeSignature();
             //add the signature to the xmlelement and return
-            xdoc.AppendChild(xdoc.OwnerDocument.ImportNode((XmlNode)signedXAdES.GetXml(), true));
+            xdoc.AppendChild(xdoc.OwnerDocument.ImportNode(signedXAdES.GetXml(), true));
             // Calling this again on a returned element adds one more Signature child, and each one
             // skips all the others.
             return xdoc;
@@ -255,10 +255,8 @@ namespace BrineNor.eDek.Signing
                     stream.Write(data, 0, data.Length);
                 }
             }
-            //retrieve the data
-            byte[] d = memoryStream.ToArray();
             //return the compressed bitstream as a byte[]
-            return d;
+            return memoryStream.ToArray();
         }
 
         //Generates a deflated byte[]
@@ -376,12 +374,12 @@ namespace BrineNor.eDek.Signing
             //there's no way to retrieve the private key info from a MS Crypto service interface, so we have to ask from the csp...
             RSACryptoServiceProvider MSrsaCSP = cert.PrivateKey as RSACryptoServiceProvider;
             //...namely: how to access the container, because implicitly its name contains some info/string about the certificate
-            string pn = MSrsaCSP.CspKeyContainerInfo.ProviderName;
+            string providerName = MSrsaCSP.CspKeyContainerInfo.ProviderName;
             // The key container name found through the certificate's private key is reused, so the
             // new provider opens that same stored key. The PIN is then passed to that container.
-            string cn = MSrsaCSP.CspKeyContainerInfo.KeyContainerName;
-            if (string.IsNullOrEmpty(cn)) return MSrsaCSP; // no container to re-open (Mono's store): the key is used as it is
-            int ppt = MSrsaCSP.CspKeyContainerInfo.ProviderType;
+            string containerName = MSrsaCSP.CspKeyContainerInfo.KeyContainerName;
+            if (string.IsNullOrEmpty(containerName)) return MSrsaCSP; // no container to re-open (Mono's store): the key is used as it is
+            int providerType = MSrsaCSP.CspKeyContainerInfo.ProviderType;
             //create a new security key by permitting cryptographic access
             CryptoKeySecurity sec = new CryptoKeySecurity();
             CspParameters csp;
@@ -390,7 +388,7 @@ namespace BrineNor.eDek.Signing
             {
                 // With no PIN, null and empty are treated the same, and any PIN prompt is left to
                 // the provider.
-                csp = new CspParameters(ppt, pn, cn);
+                csp = new CspParameters(providerType, providerName, containerName);
                 csp.CryptoKeySecurity = sec;
             }
             else
@@ -402,7 +400,7 @@ namespace BrineNor.eDek.Signing
                 {
                     str.AppendChar(c);
                 }
-                csp = new CspParameters(ppt, pn, cn, sec, str);
+                csp = new CspParameters(providerType, providerName, containerName, sec, str);
             }
             //Use the key pair the certificate's key is stored as (signature or key exchange)
             csp.KeyNumber = (int)MSrsaCSP.CspKeyContainerInfo.KeyNumber;

@@ -30,7 +30,7 @@ namespace BrineNor.eDek.Signing
             
             // "//" makes the search absolute, so it covers the whole owning document and not only
             // the subtree of xsig.
-            xmlSignatureList = xmlSignedDoc.SelectNodes("//" + "ds" + ":" + "Signature", nsmgr);
+            xmlSignatureList = xmlSignedDoc.SelectNodes("//ds:Signature", nsmgr);
             // With no signature present, the list indexer yields null, and VerifySignature then
             // reports the document as unsigned.
             SelectSignature(0);
@@ -132,7 +132,7 @@ namespace BrineNor.eDek.Signing
         /// <summary>
         /// Meaningful only after VerifySignature. The result is empty when every check passed.
         /// </summary>
-        public string GetVeryficationErrors()
+        public string GetVerificationErrors()
         {
             return errorList.ToString();
         }

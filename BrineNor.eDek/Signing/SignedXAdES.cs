@@ -112,7 +112,7 @@ namespace BrineNor.eDek.Signing
                 XmlElement xmlKix = kix.GetXml();
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(new NameTable());
                 nsmgr.AddNamespace("ds", XmlDsigNamespaceUrl);
-                XmlNode nXmlSerialNumber = xmlKix.SelectSingleNode("//" + "ds" + ":" + "X509SerialNumber", nsmgr);
+                XmlNode nXmlSerialNumber = xmlKix.SelectSingleNode("//ds:X509SerialNumber", nsmgr);
                 if (nXmlSerialNumber != null)
                 {
                     serial = nXmlSerialNumber.InnerText;
@@ -140,19 +140,19 @@ namespace BrineNor.eDek.Signing
         }
 
         /// <summary>
-        /// Throws XAdESQualifyingPropertiesExeption at the first mismatch. Presence, the signature
+        /// Throws XAdESQualifyingPropertiesException at the first mismatch. Presence, the signature
         /// link and the signed reference are checked before the certificate data.
         /// </summary>
         public void CheckQualifyingProperties(X509Certificate2 cert)
         {
             if (QualifyingProperties == null)
             {
-                throw new XAdESQualifyingPropertiesExeption("Brak elementu \"QualifyingProperties\"");
+                throw new XAdESQualifyingPropertiesException("Brak elementu \"QualifyingProperties\"");
             }
 
             if (Signature.Id != QualifyingProperties.SignatureId)
             {
-                throw new XAdESQualifyingPropertiesExeption("Element \"QualifyingProperties\" nie odpowiada podpisowi.");
+                throw new XAdESQualifyingPropertiesException("Element \"QualifyingProperties\" nie odpowiada podpisowi.");
             }
 
 
@@ -171,18 +171,18 @@ namespace BrineNor.eDek.Signing
             }
             if (!propertiesSigned)
             {
-                throw new XAdESQualifyingPropertiesExeption("Element \"SignedProperties\" nie został podpisany.");
+                throw new XAdESQualifyingPropertiesException("Element \"SignedProperties\" nie został podpisany.");
             }
 
             if (cert.Issuer != QualifyingProperties.SigningCertificateIssuerName)
             {
-                throw new XAdESQualifyingPropertiesExeption("Niezgodne dane certyfikatu: \"Issuer\"");
+                throw new XAdESQualifyingPropertiesException("Niezgodne dane certyfikatu: \"Issuer\"");
             }
             // The certificate gives its serial in hex, while the properties hold it in decimal, so
             // the value is converted before comparing.
             if (convertHexToSerial(cert.SerialNumber) != QualifyingProperties.SigningCertificateSerialNumber)
             {
-                throw new XAdESQualifyingPropertiesExeption("Niezgodne dane certyfikatu: \"SerialNumber\"");
+                throw new XAdESQualifyingPropertiesException("Niezgodne dane certyfikatu: \"SerialNumber\"");
             }
             // A SHA-1 digest is compared with Thumbprint and a SHA-256 digest with
             // GetCertHash2String. Any other algorithm is rejected.
@@ -190,19 +190,19 @@ namespace BrineNor.eDek.Signing
             {
                 if (cert.Thumbprint != QualifyingProperties.SigningCertificateDigestValue)
                 {
-                    throw new XAdESQualifyingPropertiesExeption("Niezgodne dane certyfikatu: \"Thumbprint\"");
+                    throw new XAdESQualifyingPropertiesException("Niezgodne dane certyfikatu: \"Thumbprint\"");
                 }
             }
             else if (QualifyingProperties.SigningCertificateDigestAlgorithm == XmlDsigSHA256Url)
             {
                 if (cert.GetCertHash2String() != QualifyingProperties.SigningCertificateDigestValue)
                 {
-                    throw new XAdESQualifyingPropertiesExeption("Niezgodne dane certyfikatu: \"Thumbprint\"");
+                    throw new XAdESQualifyingPropertiesException("Niezgodne dane certyfikatu: \"Thumbprint\"");
                 }
             }
             else
             {
-                throw new XAdESQualifyingPropertiesExeption("Niezgodne dane certyfikatu - nieznany algorytm skrótu: " + QualifyingProperties.SigningCertificateDigestAlgorithm);
+                throw new XAdESQualifyingPropertiesException("Niezgodne dane certyfikatu - nieznany algorytm skrótu: " + QualifyingProperties.SigningCertificateDigestAlgorithm);
             }
 
             return;

@@ -11,7 +11,7 @@ namespace BrineNor.eDek.Signing
 	//		<xades:SignedSignatureProperties>
 	//			<xades:SigningTime>
 	//			<xades:SigningCertificate>
-	//		▼		<xades:Cert> (1 Cert)
+	//				<xades:Cert> (1 Cert)
 	//				<xades:CertDigest>
 	//					<ds:DigestMethod>
 	//					<ds:DigestValue>
@@ -75,7 +75,7 @@ namespace BrineNor.eDek.Signing
 		/// The exernal part must be saved within the ds:Signature/ds:Object element, which is the parent
 		/// of the xades:QualifyingProperties element.
 		/// </summary>
-		private XmlDocument xDoc1;
+		private XmlDocument loadedDoc;
 
 		private XmlElement xmlQualifyingProperties;
 		private XmlElement xmlSignedProperties;
@@ -109,7 +109,7 @@ namespace BrineNor.eDek.Signing
 		/// </summary>
 		public XAdESQualifyingProperties(XmlDocument xd)
 		{
-			xDoc1 = xd;
+			loadedDoc = xd;
 			createQualifyingPropertiesElement();
 		}
 
@@ -123,28 +123,28 @@ namespace BrineNor.eDek.Signing
 			// We need to create this dummy element for namespace resolvations
 			// It will be erased when the InsertSignature function executes
 
-			XmlElement xd = xDoc.CreateElement("", "root", "");
-			xDoc.AppendChild(xd);
+			XmlElement dummyRoot = xDoc.CreateElement("", "root", "");
+			xDoc.AppendChild(dummyRoot);
 
 			// Find the namespace prefix of xades from the imported document (on Load operations)
 			// for example xmlns:etsi="http://uri.etsi.org/01903/v1.1.1#"
 
-			if (xDoc1 != null)
+			if (loadedDoc != null)
 			{
 				// Copying the loaded document's xmlns declarations onto the dummy root lets that
 				// document's prefixes resolve on nodes built here.
-				foreach (XmlAttribute a in xDoc1.DocumentElement.Attributes)
+				foreach (XmlAttribute a in loadedDoc.DocumentElement.Attributes)
 				{
 					if (a.Prefix == "xmlns")
 					{
-						xd.SetAttribute(a.Name, a.Value);
+						dummyRoot.SetAttribute(a.Name, a.Value);
 					}
 				}
 			}
 
 			// add namespace declarations for the dummy element
 			xmlQualifyingProperties = xDoc.CreateElement("etsi", "QualifyingProperties", nsEtsi);
-			xd.AppendChild(xmlQualifyingProperties);
+			dummyRoot.AppendChild(xmlQualifyingProperties);
 			// An empty default namespace keeps unprefixed descendants from inheriting one from an
 			// enclosing document.
 			xmlQualifyingProperties.SetAttribute("xmlns", "");
@@ -300,8 +300,7 @@ namespace BrineNor.eDek.Signing
 			// of the certificate for a verifier's comparison to match.
 			xmlDigestMethod.SetAttribute("Algorithm", "http://www.w3.org/2001/04/xmlenc#sha256");
 
-			string hash = Convert.ToBase64String(cert.GetCertHash2());
-			xmlDigestValue.InnerText = hash;
+			xmlDigestValue.InnerText = Convert.ToBase64String(cert.GetCertHash2());
 
 			xmlX509IssuerName.InnerText = cert.Issuer;
 

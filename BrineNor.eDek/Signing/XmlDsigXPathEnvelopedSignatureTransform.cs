@@ -14,10 +14,9 @@ namespace BrineNor.eDek.Signing
             //make the root element
             XmlElement path = doc.CreateElement("XPath");
             //make the xpath query element
-            string innerxpathquerytext = "not(ancestor-or-self::ds:Signature)";
             // The ds prefix is resolved through the xmlns:ds attribute set below, so that
             // attribute must stay on the same element.
-            path.InnerText = innerxpathquerytext;
+            path.InnerText = "not(ancestor-or-self::ds:Signature)";
             //set the xml namespace
             path.SetAttribute("xmlns:ds", "http://www.w3.org/2000/09/xmldsig#");
             //load the inner xml of the document: a function that was already implemented - LoadInnerXml is different then setting innertext of a dom element

@@ -1,14 +1,14 @@
 using System;
 namespace BrineNor.eDek.Signing
 {
-	internal class XAdESQualifyingPropertiesExeption : Exception
+	internal class XAdESQualifyingPropertiesException : Exception
 	{
 		#region constructors
 
 		/// <summary>
 		/// Carries a message only; no constructor accepts an inner exception.
 		/// </summary>
-		public XAdESQualifyingPropertiesExeption(string reason) : base(reason)
+		public XAdESQualifyingPropertiesException(string reason) : base(reason)
 		{
 		}
 
