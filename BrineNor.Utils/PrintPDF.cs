@@ -256,8 +256,7 @@ namespace BrineNor.Utils
                 // Content arrives as Base64 of UTF-16 text and is replaced here by the decoded
                 // string. Invalid Base64 throws FormatException, and the load stops before lista
                 // is replaced.
-                byte[] t = Convert.FromBase64String(obj.Content);
-                obj.Content = Encoding.Unicode.GetString(t);
+                obj.Content = Encoding.Unicode.GetString(Convert.FromBase64String(obj.Content));
                 // A colour channel of -1 means it is unset. Unset pen channels become 0 and unset
                 // fill channels become 255, so an unset pen draws black and an unset fill paints
                 // white.
@@ -272,10 +271,7 @@ namespace BrineNor.Utils
             // Pages are numbered from 1, and printing runs from page 1 to the largest PagNo. Page
             // numbers that no object uses still come out as blank pages. With no gdi elements, Max
             // throws InvalidOperationException.
-            var numbersOfPages = vfpdata
-                .lista
-                .Select(o => o.PagNo);
-            this.pageCount = numbersOfPages.Max();
+            this.pageCount = vfpdata.lista.Select(o => o.PagNo).Max();
             // The caches are emptied on each load. Fonts, pens and brushes from an earlier file
             // are disposed, not reused for the next one.
             this.fonts?.ForEach(f => f.Dispose());
@@ -314,8 +310,7 @@ namespace BrineNor.Utils
                 sContent = node.SelectSingleNode("cont").InnerText;
                 obj.Continue = int.Parse(sContent);
                 sContent = node.SelectSingleNode("content").InnerText;
-                byte[] t = Convert.FromBase64String(sContent);
-                obj.Content = Encoding.Unicode.GetString(t);
+                obj.Content = Encoding.Unicode.GetString(Convert.FromBase64String(sContent));
                 sContent = node.SelectSingleNode("img").InnerText;
                 obj.Img = int.Parse(sContent);
                 sContent = node.SelectSingleNode("objtype").InnerText;
@@ -357,10 +352,7 @@ namespace BrineNor.Utils
                 obj.RulerLines = int.Parse(sContent);
                 this.lista.Add(obj);
             }
-            var numbersOfPages = this
-                .lista
-                .Select(o => o.PagNo);
-            this.pageCount = numbersOfPages.Max();
+            this.pageCount = this.lista.Select(o => o.PagNo).Max();
             this.fonts?.ForEach(f => f.Dispose());
             this.pens?.ForEach(p => p.Dispose());
             this.brushes?.ForEach(b => b.Dispose());
@@ -533,7 +525,7 @@ namespace BrineNor.Utils
             // A style of 128 or more is moved into the System.Drawing flags by swapping 128 for
             // Strikeout (8). For example, 129 becomes 9, which is Bold | Strikeout. Values below
             // 128 are passed through as FontStyle flags unchanged.
-            if (fontStyle >= 128) fontStyle = fontStyle - 128 + 8;
+            if (fontStyle >= 128) fontStyle = fontStyle - 128 + (int)FontStyle.Strikeout;
             var font = this.fonts
                 .FirstOrDefault(f => f.Name == fontFace && f.Size == fontSize && (int)f.Style == fontStyle);
             if (font == null)

@@ -103,32 +103,32 @@ namespace BrineNor.Utils
 
             // A single subject takes precedence; otherwise the first item of Subjects is used and
             // any further items are dropped.
-            var q = (resp?.Result?.Subject) ?? (resp?.Result?.Subjects?.FirstOrDefault());
-            if (q == null) return;
+            var subject = (resp?.Result?.Subject) ?? (resp?.Result?.Subjects?.FirstOrDefault());
+            if (subject == null) return;
 
-            this.Nazwa = q.Name ?? "";
+            this.Nazwa = subject.Name ?? "";
             // The residence address takes precedence; the working address is used only when the
             // residence address is null.
-            this.Adres = q.ResidenceAdress ?? (q.WorkingAddress ?? "");
-            this.Nip = q.Nip ?? "";
-            this.Regon = q.Regon ?? "";
-            this.Krs = q.Krs ?? "";
-            this.StatusVat = q.StatusVat ?? "";
-            this.DataRejestracji = parseDateString(q.RegistrationLegalDate);
-            this.DataOdmowy = parseDateString(q.RegistrationDenialDate);
-            this.PodstawaOdmowy = q.RegistrationDenialBasis ?? "";
-            this.DataWykreslenia = parseDateString(q.RemovalDate);
-            this.PodstawaWykreslenia = q.RemovalBasis ?? "";
-            this.DataPrzywrocenia = parseDateString(q.RestorationDate);
-            this.PodstawaPrzywrocenia = q.RestorationBasis ?? "";
-            this.DataZwolnieniaSme = parseDateString(q.ExemptionSmeDate);
-            this.KontaWirtualne = q.HasVirtualAccounts;
+            this.Adres = subject.ResidenceAddress ?? (subject.WorkingAddress ?? "");
+            this.Nip = subject.Nip ?? "";
+            this.Regon = subject.Regon ?? "";
+            this.Krs = subject.Krs ?? "";
+            this.StatusVat = subject.StatusVat ?? "";
+            this.DataRejestracji = parseDateString(subject.RegistrationLegalDate);
+            this.DataOdmowy = parseDateString(subject.RegistrationDenialDate);
+            this.PodstawaOdmowy = subject.RegistrationDenialBasis ?? "";
+            this.DataWykreslenia = parseDateString(subject.RemovalDate);
+            this.PodstawaWykreslenia = subject.RemovalBasis ?? "";
+            this.DataPrzywrocenia = parseDateString(subject.RestorationDate);
+            this.PodstawaPrzywrocenia = subject.RestorationBasis ?? "";
+            this.DataZwolnieniaSme = parseDateString(subject.ExemptionSmeDate);
+            this.KontaWirtualne = subject.HasVirtualAccounts;
             // The array stays null when the response has no account list, as distinct from an
             // empty array.
-            this.NumeryKont = q.AccountNumbers?.ToArray();
-            this.Prokurenci = q.AuthorizedClerks?.Select(item => (IOsoba)new Osoba(item)).ToArray();
-            this.Pelnomocnicy = q.Representatives?.Select(item => (IOsoba)new Osoba(item)).ToArray();
-            this.Wspolnicy = q.Partners?.Select(item => (IOsoba)new Osoba(item)).ToArray();
+            this.NumeryKont = subject.AccountNumbers?.ToArray();
+            this.Prokurenci = subject.AuthorizedClerks?.Select(item => (IOsoba)new Osoba(item)).ToArray();
+            this.Pelnomocnicy = subject.Representatives?.Select(item => (IOsoba)new Osoba(item)).ToArray();
+            this.Wspolnicy = subject.Partners?.Select(item => (IOsoba)new Osoba(item)).ToArray();
         }
 
         /// <summary>
@@ -197,8 +197,8 @@ namespace BrineNor.Utils
         private DateTime parseDateString(string data)
         {
             DateTime.TryParseExact(data ?? "", "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.None, out DateTime akt);
-            return akt;
+                System.Globalization.DateTimeStyles.None, out DateTime date);
+            return date;
         }
 
         /// <summary>
@@ -208,12 +208,12 @@ namespace BrineNor.Utils
         private DateTime parseDateTimeString(string data)
         {
             DateTime.TryParseExact(data ?? "", "dd-MM-yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.None, out DateTime akt);
-            return akt;
+                System.Globalization.DateTimeStyles.None, out DateTime date);
+            return date;
         }
         #endregion
 
-        #region proprerties
+        #region properties
         public string ErrCode { get; private set; }
         public string ErrMsg { get; private set; }
         public string RequestId { get; private set; }

@@ -170,8 +170,8 @@ namespace BrineNor.Utils
 			createZip();
 			// The files argument is a folder plus a file-name pattern, such as "C:\data\*.txt".
 			// Subfolders are not searched.
-			var files2 = System.IO.Directory.GetFiles(Path.GetDirectoryName(files), Path.GetFileName(files));
-			zip.AddFiles(files2, ""); //folder "" - w glownym katalogu archiwum
+			var matchingFiles = System.IO.Directory.GetFiles(Path.GetDirectoryName(files), Path.GetFileName(files));
+			zip.AddFiles(matchingFiles, ""); //folder "" - w glownym katalogu archiwum
 			zip.Save(zipFile);
 			zip.Dispose();
 		}

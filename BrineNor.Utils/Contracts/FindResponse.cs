@@ -49,12 +49,8 @@ namespace BrineNor.Utils.Contracts
             [DataMember(Name = "krs")]
             public string Krs { get; set; }
 
-            /// <summary>
-            /// The JSON name is residenceAddress even though the property spelling differs;
-            /// renaming the property does not change the wire format.
-            /// </summary>
             [DataMember(Name = "residenceAddress")]
-            public string ResidenceAdress { get; set; }
+            public string ResidenceAddress { get; set; }
 
             [DataMember(Name = "workingAddress")]
             public string WorkingAddress { get; set; }
