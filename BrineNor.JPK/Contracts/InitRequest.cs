@@ -10,7 +10,7 @@ namespace BrineNor.JPK.Contracts
   {
     public string DocumentType { get; set; }
     public string Version { get; set; }
-    public string EncrypionKey { get; set; }
+    public string EncryptionKey { get; set; }
     public List<Document> DocumentList { get; } = new List<Document>();
     public string AuthData { get; set; }
 
@@ -41,14 +41,14 @@ namespace BrineNor.JPK.Contracts
     {
       DocumentType = docType;
       Version = version;
-      EncrypionKey = Convert.ToBase64String(encryptionKey);
+      EncryptionKey = Convert.ToBase64String(encryptionKey);
     }
 
     public InitRequest(string docType, string version, byte[] encryptionKey, string authData)
     {
       DocumentType = docType;
       Version = version;
-      EncrypionKey = Convert.ToBase64String(encryptionKey);
+      EncryptionKey = Convert.ToBase64String(encryptionKey);
       AuthData = authData;
     }
 
@@ -105,7 +105,7 @@ namespace BrineNor.JPK.Contracts
         xml.AddAttribute("encoding", "Base64");
         xml.AddAttribute("mode", "ECB");
         xml.AddAttribute("padding", "PKCS#1");
-        xml.AddText(EncrypionKey);
+        xml.AddText(EncryptionKey);
         xml.CloseElement();
         xml.AddElement("DocumentList");
         foreach (var d in DocumentList)

@@ -113,9 +113,9 @@ namespace BrineNor.JPK.Services
         request.Headers.Add(kv.Key, kv.Value);
       request.Timeout = timeout * 1000;
       JPKLogger.LogInfo("uploading - copying part content", 0);
-      using (Stream fileStream = request.GetRequestStream())
-      using (Stream zipFile = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
-        zipFile.CopyTo(fileStream);
+      using (Stream requestStream = request.GetRequestStream())
+      using (Stream partStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+        partStream.CopyTo(requestStream);
       JPKLogger.LogInfo("uploading - getting response", 0);
       (request.GetResponse() as HttpWebResponse).Close();
       JPKLogger.LogInfo("uploading - done", 0);

@@ -69,8 +69,7 @@ namespace BrineNor.JPK.Services
             sb.AppendLine("Content-Type: text/xml;name=JPKMicro;charset=UTF-8");
             sb.AppendLine("Content-ID: <JPKMicro>");
             sb.AppendLine();
-            string s1 = req.ToXmlString();
-            sb.AppendLine(s1);
+            sb.AppendLine(req.ToXmlString());
             sb.AppendLine();
 
             sb.AppendLine("--" + boundary);
@@ -110,9 +109,7 @@ namespace BrineNor.JPK.Services
 
             response.Close();
 
-            var result = UploadJPKResponse.ParseJsonString(resp);
-
-            return result;
+            return UploadJPKResponse.ParseJsonString(resp);
         }   // UploadJPK
 
 
@@ -150,9 +147,7 @@ namespace BrineNor.JPK.Services
 
             response.Close();
 
-            var result = GetStatusResponse.ParseJsonString(resp);
-
-            return result;
+            return GetStatusResponse.ParseJsonString(resp);
         }   // GetStatus
 
 

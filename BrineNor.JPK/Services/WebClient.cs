@@ -9,20 +9,20 @@ namespace BrineNor.JPK.Services
   {
     public static string SendFile(string imie, string nazwisko, string data_urodzenia, string pesel, string email, string kwota, string fileName)
     {
-      string separati = "---------------------------" + Guid.NewGuid().ToString().Substring(0, 8);
-      HttpWebRequest requ = WebRequest.Create("https://mikro-jpk.mf.gov.pl/") as HttpWebRequest;
-      requ.Method = "POST";
-      requ.Accept = "text/html, application/xhtml+xml, image/jxr, */*";
-      requ.Headers.Add("Accept-Language", "pl,en-US;q=0.7,en;q=0.3");
-      requ.ContentType = "multipart/form-data; boundary=" + separati;
-      requ.ServicePoint.Expect100Continue = false;
+      string boundary = "---------------------------" + Guid.NewGuid().ToString().Substring(0, 8);
+      HttpWebRequest request = WebRequest.Create("https://mikro-jpk.mf.gov.pl/") as HttpWebRequest;
+      request.Method = "POST";
+      request.Accept = "text/html, application/xhtml+xml, image/jxr, */*";
+      request.Headers.Add("Accept-Language", "pl,en-US;q=0.7,en;q=0.3");
+      request.ContentType = "multipart/form-data; boundary=" + boundary;
+      request.ServicePoint.Expect100Continue = false;
 
-      string body = genContent(separati, imie, nazwisko, data_urodzenia, pesel, email, kwota, fileName);
-      StreamWriter strm = new StreamWriter(requ.GetRequestStream(), new UTF8Encoding(false));
+      string body = genContent(boundary, imie, nazwisko, data_urodzenia, pesel, email, kwota, fileName);
+      StreamWriter strm = new StreamWriter(request.GetRequestStream(), new UTF8Encoding(false));
       strm.Write(body);
       strm.Close();
 
-      StreamReader sr = new StreamReader((requ.GetResponse() as HttpWebResponse).GetResponseStream());
+      StreamReader sr = new StreamReader((request.GetResponse() as HttpWebResponse).GetResponseStream());
       string resp = sr.ReadToEnd();
       sr.Close();
 
@@ -31,11 +31,11 @@ namespace BrineNor.JPK.Services
 
     public static string GetUpo(string refid)
     {
-      HttpWebRequest requ = WebRequest.Create("https://mikro-jpk.mf.gov.pl/" + "?action=GetUpo&refno=" + refid) as HttpWebRequest;
-      requ.Method = "GET";
-      requ.Accept = "text/html, application/xhtml+xml, image/jxr, */*";
+      HttpWebRequest request = WebRequest.Create("https://mikro-jpk.mf.gov.pl/" + "?action=GetUpo&refno=" + refid) as HttpWebRequest;
+      request.Method = "GET";
+      request.Accept = "text/html, application/xhtml+xml, image/jxr, */*";
 
-      StreamReader sr = new StreamReader((requ.GetResponse() as HttpWebResponse).GetResponseStream());
+      StreamReader sr = new StreamReader((request.GetResponse() as HttpWebResponse).GetResponseStream());
       string resp = sr.ReadToEnd();
       sr.Close();
 

@@ -7,8 +7,8 @@ namespace BrineNor.JPK.Services
   {
     internal void CompressZip(Stream input, string inputFileName, Stream output)
     {
-      using (var sarch = new ZipArchive(output, ZipArchiveMode.Create, true))
-      using (var itemDest = sarch.CreateEntry(inputFileName).Open())
+      using (var archive = new ZipArchive(output, ZipArchiveMode.Create, true))
+      using (var itemDest = archive.CreateEntry(inputFileName).Open())
       {
         input.Seek(0, SeekOrigin.Begin);
         input.CopyTo(itemDest);

@@ -49,13 +49,13 @@ namespace BrineNor.JPK.Utils
 				// Asks for at most what remains of length. For 20000 the reads are 8192, 8192,
 				// then 3616; once the count reaches length, a zero-byte request returns 0 and ends
 				// the loop. A negative length makes Read throw.
-				int ds = length - read > bufferSize ? bufferSize : (length - read);
-				int cls = src.Read(buffer, 0, ds);
+				int count = length - read > bufferSize ? bufferSize : (length - read);
+				int bytesRead = src.Read(buffer, 0, count);
 				// Also stops early when the source ends, so the returned count can be smaller than
 				// length.
-				if (cls == 0) break;
-				dst.Write(buffer, 0, cls);
-				read += cls;
+				if (bytesRead == 0) break;
+				dst.Write(buffer, 0, bytesRead);
+				read += bytesRead;
 			}
 			return read;
 		}

@@ -23,8 +23,7 @@ namespace BrineNor.MDR.Contracts
         public static ErrorResponse[] ParseJsonString(string content)
         {
             DataContractJsonSerializer jsonDeserializer = new DataContractJsonSerializer(typeof(ErrorResponse[]));
-            ErrorResponse[] resp = (jsonDeserializer.ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(content))) as ErrorResponse[]);
-            return resp;
+            return jsonDeserializer.ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(content))) as ErrorResponse[];
         }
     }
 }

@@ -17,10 +17,10 @@ namespace BrineNor.MDR.Contracts
         public void LoadDocument(string doc)
         {
             MDRDoc = doc;
-            byte[] x = Encoding.UTF8.GetBytes(doc);
+            byte[] docBytes = Encoding.UTF8.GetBytes(doc);
             CryptoService cs = new CryptoService();
-            byte[] md5 = cs.GetMD5Hash(x);
-            byte[] sh2 = cs.GetSHA256Hash(x);
+            byte[] md5 = cs.GetMD5Hash(docBytes);
+            byte[] sh2 = cs.GetSHA256Hash(docBytes);
             MD5 = System.BitConverter.ToString(md5).Replace("-", "");
             SHA2 = System.BitConverter.ToString(sh2).Replace("-", "");
         }
@@ -32,9 +32,7 @@ namespace BrineNor.MDR.Contracts
 
         public string GetMeta()
         {
-            StringBuilder meta = new StringBuilder();
-            meta.Append($"{{\"email\":\"{HttpUtility.JavaScriptStringEncode(Email)}\",\"nazwaPliku\":\"{HttpUtility.JavaScriptStringEncode(NazwaPliku)}\",\"sumaKontrolna\":{{\"md5\":\"{MD5}\",\"sha\":\"{SHA2}\"}}}}");
-            return meta.ToString();
+            return $"{{\"email\":\"{HttpUtility.JavaScriptStringEncode(Email)}\",\"nazwaPliku\":\"{HttpUtility.JavaScriptStringEncode(NazwaPliku)}\",\"sumaKontrolna\":{{\"md5\":\"{MD5}\",\"sha\":\"{SHA2}\"}}}}";
         }
     }
 }

@@ -63,29 +63,29 @@ namespace BrineNor.MDR.Services
                 sb.AppendLine(sig);
             }
             sb.AppendLine("--" + boundary + "--");
-            using (StreamWriter posttr = new StreamWriter(wr.GetRequestStream(), Encoding.UTF8))
+            using (StreamWriter writer = new StreamWriter(wr.GetRequestStream(), Encoding.UTF8))
             {
                 string txt = sb.ToString();
                 Encoding.ASCII.GetBytes(txt);
-                posttr.Write(txt);
+                writer.Write(txt);
             }
 
             // Executes the HttpWebRequest.
-            HttpWebResponse respehr = null;
-            try { respehr = wr.GetResponse() as HttpWebResponse; }
+            HttpWebResponse response = null;
+            try { response = wr.GetResponse() as HttpWebResponse; }
             catch (WebException wex)
             {
                 if (wex.Response == null) throw;    // Communication Error
-                respehr = wex.Response as HttpWebResponse;  // received error 404/500
+                response = wex.Response as HttpWebResponse;  // received error 404/500
             }
-            StreamReader stremr = new StreamReader(respehr.GetResponseStream());
-            string content = stremr.ReadToEnd();
-            respehr.Close();
-            if (respehr.StatusCode == HttpStatusCode.OK || respehr.StatusCode == HttpStatusCode.Created)   // 200 - OK; 201 - Created
+            StreamReader reader = new StreamReader(response.GetResponseStream());
+            string content = reader.ReadToEnd();
+            response.Close();
+            if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Created)   // 200 - OK; 201 - Created
             {
                 return UploadResponse.ParseJsonString(content);
             }
-            else if (respehr.StatusCode == HttpStatusCode.BadRequest || respehr.StatusCode == HttpStatusCode.InternalServerError)   // !!400!! - Bad Request / 500 InternalServerError
+            else if (response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.InternalServerError)   // !!400!! - Bad Request / 500 InternalServerError
             {
                 ErrorResponse[] err = ErrorResponse.ParseJsonString(content);
                 return new UploadResponse()
@@ -100,9 +100,9 @@ namespace BrineNor.MDR.Services
             {
                 throw (new WebAPIException(null)
                 {
-                    HTTPStatus = (int)respehr.StatusCode,
-                    HTTPStatusDescription = respehr.StatusDescription,
-                    HTTPContentType = respehr.ContentType,
+                    HTTPStatus = (int)response.StatusCode,
+                    HTTPStatusDescription = response.StatusDescription,
+                    HTTPContentType = response.ContentType,
                     HTTPContent = content,
                 });
             }
@@ -118,16 +118,16 @@ namespace BrineNor.MDR.Services
             wr.UserAgent = userAgent;
             wr.Accept = "application/json";
             // Executes the HttpWebRequest.
-            HttpWebResponse respehr = null;
-            try { respehr = wr.GetResponse() as HttpWebResponse; }
+            HttpWebResponse response = null;
+            try { response = wr.GetResponse() as HttpWebResponse; }
             catch (WebException wex)
             {
                 if (wex.Response == null) throw;    // Communication Error
-                respehr = wex.Response as HttpWebResponse;  // received error 404/500
+                response = wex.Response as HttpWebResponse;  // received error 404/500
             }
-            StreamReader stremr = new StreamReader(respehr.GetResponseStream());
-            string content = stremr.ReadToEnd();
-            respehr.Close();
+            StreamReader reader = new StreamReader(response.GetResponseStream());
+            string content = reader.ReadToEnd();
+            response.Close();
             try
             {
                 return StatusResponse.ParseJsonString(content);
@@ -136,9 +136,9 @@ namespace BrineNor.MDR.Services
             {
                 throw (new WebAPIException(ee)
                 {
-                    HTTPStatus = (int)respehr.StatusCode,
-                    HTTPStatusDescription = respehr.StatusDescription,
-                    HTTPContentType = respehr.ContentType,
+                    HTTPStatus = (int)response.StatusCode,
+                    HTTPStatusDescription = response.StatusDescription,
+                    HTTPContentType = response.ContentType,
                     HTTPContent = content,
                 });
             }
@@ -154,17 +154,17 @@ namespace BrineNor.MDR.Services
             wr.UserAgent = userAgent;
             wr.Accept = "application/xml";
             // Executes the HttpWebRequest.
-            HttpWebResponse respehr = null;
-            try { respehr = wr.GetResponse() as HttpWebResponse; }
+            HttpWebResponse response = null;
+            try { response = wr.GetResponse() as HttpWebResponse; }
             catch (WebException wex)
             {
                 if (wex.Response == null) throw;    // Communication Error
-                respehr = wex.Response as HttpWebResponse;  // received error 404/500
+                response = wex.Response as HttpWebResponse;  // received error 404/500
             }
-            StreamReader stremr = new StreamReader(respehr.GetResponseStream(), Encoding.UTF8);
-            string content = stremr.ReadToEnd();
-            respehr.Close();
-            if (respehr.StatusCode == HttpStatusCode.OK)
+            StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
+            string content = reader.ReadToEnd();
+            response.Close();
+            if (response.StatusCode == HttpStatusCode.OK)
             {
                 return new UpoResponse()
                 {
@@ -181,9 +181,9 @@ namespace BrineNor.MDR.Services
                 {
                     throw (new WebAPIException(ee)
                     {
-                        HTTPStatus = (int)respehr.StatusCode,
-                        HTTPStatusDescription = respehr.StatusDescription,
-                        HTTPContentType = respehr.ContentType,
+                        HTTPStatus = (int)response.StatusCode,
+                        HTTPStatusDescription = response.StatusDescription,
+                        HTTPContentType = response.ContentType,
                         HTTPContent = content,
                     });
                 }
@@ -200,16 +200,16 @@ namespace BrineNor.MDR.Services
             wr.UserAgent = userAgent;
             wr.Accept = "application/json";
             // Executes the HttpWebRequest.
-            HttpWebResponse respehr = null;
-            try { respehr = wr.GetResponse() as HttpWebResponse; }
+            HttpWebResponse response = null;
+            try { response = wr.GetResponse() as HttpWebResponse; }
             catch (WebException wex)
             {
                 if (wex.Response == null) throw;    // Communication Error
-                respehr = wex.Response as HttpWebResponse;  // received error 404/500
+                response = wex.Response as HttpWebResponse;  // received error 404/500
             }
-            StreamReader stremr = new StreamReader(respehr.GetResponseStream());
-            string content = stremr.ReadToEnd();
-            respehr.Close();
+            StreamReader reader = new StreamReader(response.GetResponseStream());
+            string content = reader.ReadToEnd();
+            response.Close();
             try
             {
                 return NspResponse.ParseJsonString(content);
@@ -218,9 +218,9 @@ namespace BrineNor.MDR.Services
             {
                 throw (new WebAPIException(ee)
                 {
-                    HTTPStatus = (int)respehr.StatusCode,
-                    HTTPStatusDescription = respehr.StatusDescription,
-                    HTTPContentType = respehr.ContentType,
+                    HTTPStatus = (int)response.StatusCode,
+                    HTTPStatusDescription = response.StatusDescription,
+                    HTTPContentType = response.ContentType,
                     HTTPContent = content,
                 });
             }
