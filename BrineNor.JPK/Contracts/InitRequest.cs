@@ -117,7 +117,7 @@ namespace BrineNor.JPK.Contracts
           xml.AddText(d.FormCode);
           xml.CloseElement();
           xml.AddTextElement("FileName", d.FileName);
-          xml.AddTextElement("ContentLength", (decimal)d.ContentLength);
+          xml.AddTextElement("ContentLength", d.ContentLength);
           xml.AddElement("HashValue");
           xml.AddAttribute("algorithm", "SHA-256");
           xml.AddAttribute("encoding", "Base64");
@@ -150,7 +150,7 @@ namespace BrineNor.JPK.Contracts
             xml.AddElement("FileSignature");
             xml.AddTextElement("OrdinalNumber", n++);
             xml.AddTextElement("FileName", part.FileName);
-            xml.AddTextElement("ContentLength", (decimal)part.ContentLength);
+            xml.AddTextElement("ContentLength", part.ContentLength);
             xml.AddElement("HashValue");
             xml.AddAttribute("encoding", "Base64");
             xml.AddAttribute("algorithm", "MD5");
